@@ -644,7 +644,7 @@ void fragment() {
 	/// stands for the object's origin) instead of up from the ground, so the whole bough
 	/// sways rather than only its growing tip.
 	/// </remarks>
-	public static Material Windy(StandardMaterial3D m, float sway, float flutter, float tall = 0.5f, float reach = 0f)
+	public static Material Windy(StandardMaterial3D m, float sway = 0.1f, float flutter = 0.02f, float tall = 0.5f, float reach = 0f)
 	{
 		string key = m.GetInstanceId() + ":" + sway + ":" + flutter + ":" + tall + ":" + reach;
 		if (_windy.TryGetValue(key, out var cached)) return cached;
@@ -871,7 +871,7 @@ void fragment() {
 	/// One part of a model with its placement baked into the vertices, optionally tinted,
 	/// so many copies can share one mesh. Null when the part is not there.
 	/// </summary>
-	public static Mesh Baked(string key, string id, string partContains, Func<Aabb, Transform3D> place, Color? tint = null)
+	public static Mesh Baked(string key, string id, string partContains, Func<Aabb, Transform3D> footprint, Color? tint = null)
 	{
 		// Caching is by the caller's key alone, so a later call with the same key but a different
 		// part, placement or tint gets the first result.
@@ -884,7 +884,7 @@ void fragment() {
 			{
 				// The part's model transform is applied first, then the placement, which is
 				// computed from the part's box in model space.
-				var xf = place(part.Box) * part.Xf;
+				var xf = footprint(part.Box) * part.Xf;
 				// Normals and tangents turn with the orthonormalized basis so that scaling in the
 				// placement does not stretch them; normals are also renormalized.
 				var basis = xf.Basis.Orthonormalized();

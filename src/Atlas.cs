@@ -255,7 +255,8 @@ namespace ZaltaNia
             north.Y = 3.6f;
             frost.Y = raw(Peak.X, Peak.Y);
             lake.Y = 1.7f;
-            Towns = Array.Empty<Town>();
+            Towns = new[] { haven, north, frost, dusty, lake };
+            foreach (var town in Towns) Layout(town);
             // Roosts receives the five centres in this order: south, north, summit, desert, lake.
             foreach (var town in new[] { haven, north, frost, dusty, lake }) Roosts.Add(town.C);
 
@@ -834,7 +835,7 @@ namespace ZaltaNia
             // of the barn, graveyard or harbour pieces below.
             if (desert)
             {
-                Add(LotKind.Forge, Local(back + 10f, yard + 3f), -side, 6.4f, 5f, t.Y);
+                Add(LotKind.Smithy, Local(back + 10f, yard + 3f), -side, 6.4f, 5f, t.Y);
                 Add(LotKind.Stable, Local(30f, yard + 5f), -side, 12.5f, 5f, t.Y);
                 Yard("HAY", Local(46f, yard + 3f), -side, 5f, 4f);
                 Add(LotKind.Corral, Local(56f, yard + 20f), -side, 16f, 12f, t.Y);
@@ -845,7 +846,7 @@ namespace ZaltaNia
                 Yard("CARGO", Local(20f, -yard - 4f), side, 6f, 5f);
                 return;
             }
-            Add(LotKind.Forge, Local(back + 10f, yard + 3f), -side, 6.4f, 5f, t.Y);
+            Add(LotKind.Smithy, Local(back + 10f, yard + 3f), -side, 6.4f, 5f, t.Y);
             Add(LotKind.Stable, Local(back + 22f, yard + 5f), -side, 12.5f, 5f, t.Y);
             Yard("HAY", Local(front - 36f, yard + 3f), -side, 5f, 4f);
             Add(LotKind.Barn, Local(front - 16f, yard + 6f), -side, 13f, 10f, t.Y);
@@ -854,7 +855,7 @@ namespace ZaltaNia
             // Only the port carries on to the harbour.
             if (!port)
             {
-                Add(LotKind.Graveyard, Local(back - 18f, -29f), -dir, 22f, 50f, t.Y);
+                Yard("GRAVES", Local(back - 18f, -29f), -dir, 22f, 50f);
                 Add(LotKind.Mill, Local(front - 16f, -yard - 12f), side, 12f, 12f, t.Y);
                 Add(LotKind.WaterTower, Local(back - 22f, 22f), -side, 6f, 6f, t.Y);
                 Add(LotKind.Corral, Local(front + 22f, -30f), side, 16f, 12f, t.Y);

@@ -215,7 +215,7 @@ public sealed class Avatar : IBody
             // Cape.Build receives the shared _meshes list and returns the upper cape joint, with
             // the lower one through out; for any other Cape value _cape stays null and Animate
             // skips the cape.
-            _cape = Cape.Build(out _capeLow, _meshes, rest: true);
+            _cape = Cape.Build(out _capeLow, _meshes, collar: true);
             // Positive Z is behind the body, since the figure faces -Z.
             _cape.Position = new Vector3(0, 0.50f, 0.105f);
             _spine.AddChild(_cape);

@@ -157,7 +157,7 @@ public partial class Bot : Node
                 _yaw = Mathf.Atan2(-to.X, -to.Z);
                 // Reach is 1.6 m plus the scaled collider radius; with radius 0.5 and scale 2 that
                 // is 2.6 m.
-                float arm = 1.6f + PropMeshes.Collider(_target.Kind).Radius * _target.Scale;
+                float arm = 1.6f + PropMeshes.Collider(_target.Kind).radius * _target.Scale;
                 if (d > arm)
                 {
                     _moveY = 1; _buttons = d > 6f ? MoveButtons.Sprint : MoveButtons.None;

@@ -9,10 +9,10 @@ public enum Biome : byte { Meadow, Forest, Rocky, Water, Desert, Snow }
 public enum BowElement : byte { None, Fire, Ice, Electric, Magic }
 
 
-public enum GoblinAct { Walk, Stand, Stir, Sit, Sleep, Drum }
+public enum GoblinAct { Walk, Stand, Stir, Sit, Sleep, Drum, Hatchet }
 
 public enum GoblinCarry
 {
 	None, MoneyBag, BigSack, PotInHands, Basket, FishStick, Torch, Barrel,
-	BoneClub, Buckets, Spear, Ladle, Barrow, GoldPot, BigMushroom, Jug, Drumsticks
+	BoneClub, Buckets, Spear, Ladle, Barrow, GoldPot, BigMushroom, Jug, Drumsticks, Hammer, Bundle
 }

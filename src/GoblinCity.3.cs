@@ -31,7 +31,7 @@ public sealed partial class GoblinCity
             float a = k * Mathf.Tau / peas + V(-0.1f, 0.1f);
             _c.Ball(At(p + Dir(a) * r * (big ? 1.35f : 0.98f), 0.08f * r),
                 new Vector3(V(.4f, .6f), V(.34f, .5f), V(.4f, .6f)) * r * (big ? 0.8f : 1f),
-                Stone * V(0.45f, 0.9f), seg: 7, tilt: new Basis(Vector3.Up, V(0f, 3f)));
+                Stone * V(0.45f, 0.9f), seg: 7, rot: new Basis(Vector3.Up, V(0f, 3f)));
         }
 
         // Five fat billets laid like a lashed bundle, embers glowing underneath
@@ -44,7 +44,7 @@ public sealed partial class GoblinCity
             // the middle so the logs cross under the pot.
             _c.Tube(at + Flat(Dir(a), 0f) * r * 1.25f + Vector3.Up * 0.06f,
                 at - Flat(Dir(a), 0f) * r * 0.5f + Vector3.Up * 0.16f * r,
-                0.09f * r, 0.08f * r, Wood * V(0.4f, 0.9f), seg: 6, cap: true);
+                0.09f * r, 0.08f * r, Wood * V(0.4f, 0.9f), seg: 6, caps: true);
         }
         _gl.Ball(at + Vector3.Up * 0.1f * r, new Vector3(1.5f * r, 0.16f * r, 1.5f * r), new Color(1f, 0.28f, 0.04f, 1f));
 
@@ -66,7 +66,7 @@ public sealed partial class GoblinCity
             (0f, slabT), (0.55f * r, slabT + 0.03f * r), (0.98f * r, slabT + 0.3f * r),
             (1.08f * r, slabT + 0.62f * r), (0.97f * r, slabT + 0.92f * r),
             (1.05f * r, slabT + 1.05f * r), (0.93f * r, slabT + 1.03f * r), (0.86f * r, slabT + 0.88f * r) },
-            Iron * 0.8f, inner: new Color(0.2f, 0.13f, 0.1f), seg: big ? 22 : 14, cap: true, crownLift: 0.015f, bands: 4);
+            Iron * 0.8f, top: new Color(0.2f, 0.13f, 0.1f), seg: big ? 22 : 14, smooth: true, wob: 0.015f, wobK: 4);
         // The hoop sits at slabT + 1.04r, right at the lathe's lip height, so it covers the seam.
         _c.Torus(new Transform3D(Basis.Identity, at + Vector3.Up * (slabT + 1.04f * r)), 1f * r, 0.055f * r,
                  Iron * 1.4f, big ? 22 : 14, 5);
@@ -79,7 +79,7 @@ public sealed partial class GoblinCity
             // The quarter turn about Right stands each ring upright; 0.66r up is the belly's
             // widest height, and 1.1r out keeps the ring just outside it.
             _c.Torus(new Transform3D(Face(a) * new Basis(Vector3.Right, Mathf.Pi / 2), at + Flat(Dir(a)) * 1.1f * r + Vector3.Up * (slabT + 0.66f * r)),
-                     0.17f * r, 0.035f * r, Iron * 1.6f, seg: 8, tube: 4);
+                     0.17f * r, 0.035f * r, Iron * 1.6f, seg: 8, round: 4);
         }
 
         // Goo boiling up out of the cauldron
@@ -114,10 +114,10 @@ public sealed partial class GoblinCity
             // The drip hangs just under the rim at 1.06r, and the puddle below is laid 1.5r out
             // along the same angle.
             _gl.Ball(dripAt - Vector3.Up * 0.2f * r, new Vector3(0.16f * r, 0.6f * r, 0.12f * r), goo * 0.7f,
-                     6, tilt: Face(ang));
+                     6, rot: Face(ang));
             // Congealed puddle on the ground below
             _c.Drape(p.X + Mathf.Cos(ang) * 1.5f * r, p.Y + Mathf.Sin(ang) * 1.5f * r, V(0.3f, 0.6f) * r, _h, goo * 0.22f, 0.04f, 10, 2,
-                     stretch: 0.3f, glow: goo * 0.12f, phase: V(0f, 6f));
+                     wob: 0.3f, edge: goo * 0.12f, ph: V(0f, 6f));
         }
 
         // The thing left on the rim
@@ -132,7 +132,7 @@ public sealed partial class GoblinCity
                             new Color(0.3f, 0.1f, 0.05f), 6); break;
             case 2: _c.Ball(at + Vector3.Up * (lidY + 0.2f * r) + new Vector3(.3f * r, 0, -.3f * r),
                             new Vector3(0.08f * r, 0.5f * r, 0.3f * r), new Color(0.4f, 0.46f, 0.5f), 7,
-                            tilt: new Basis(Vector3.Right, 0.4f)); break;                       // sword blade left in it
+                            rot: new Basis(Vector3.Right, 0.4f)); break;                       // sword blade left in it
             case 3: _c.Tube(at + Vector3.Up * lidY + new Vector3(.1f * r, 0, .4f * r), at + Vector3.Up * (lidY + 1.1f * r) + new Vector3(.3f * r, 0, 1.25f * r),
                             0.035f * r, 0.03f * r, Wood, 5, true); break;                        // stirring branch
             default: Skull(at + Vector3.Up * (lidY + 0.08f * r) + new Vector3(.2f * r, 0, .25f * r), 0.4f * r, new Basis(Vector3.Right, -0.9f)); break;
@@ -162,7 +162,7 @@ public sealed partial class GoblinCity
                 // The post's crown height of 1.3 matches the 1.3 lift passed to Static, so the
                 // goblin stands on top.
                 _c.Lathe(new Transform3D(Basis.Identity, ap), new[] { (0.62f, -0.4f), (0.5f, 0.3f), (0.46f, 1.25f), (0f, 1.3f) },
-                         Wood * 0.6f, Wood * 1.3f, 10, cap: true, crownLift: 0.06f, bands: 4);
+                         Wood * 0.6f, Wood * 1.3f, 10, smooth: true, wob: 0.06f, wobK: 4);
                 // The post sits 1.05 rad around from its leg, between two legs; adding π turns the
                 // goblin to face inward.
                 Static(a.Rotated(1.05f) * 3.25f, a.Rotated(1.05f).Angle() + Mathf.Pi, GoblinAct.Stir, GoblinCarry.Ladle, 1.2f, 1 + k, 1.3f);
@@ -173,13 +173,13 @@ public sealed partial class GoblinCity
             // spiral round the chain.
             for (int k = 0; k < 5; k++)                                            // spiked heads hung along it
                 Skull(top - Vector3.Up * (2.3f + k * 0.2f) + new Vector3(Mathf.Cos(k * 2.2f) * 0.22f, 0, Mathf.Sin(k * 2.2f) * 0.22f),
-                      0.36f, Face(k * 2.2f), pike: true);
+                      0.36f, Face(k * 2.2f), glowEyes: true);
             for (int k = 0; k < 7; k++)                                            // goblin guard with ale
             {
                 // Seven guards 0.9 rad apart cover 5.4 rad, leaving a gap of roughly 0.9 rad in
                 // the ring; k 0, 3 and 6 carry ale.
                 float y = _gateAng + 0.25f + k * 0.9f;
-                Static(Dir(y) * V(4.9f, 5.5f), y + Mathf.Pi, GoblinAct.Sit, k % 3 == 0 ? GoblinCarry.Ale : GoblinCarry.None,
+                Static(Dir(y) * V(4.9f, 5.5f), y + Mathf.Pi, GoblinAct.Sit, k % 3 == 0 ? GoblinCarry.Jug : GoblinCarry.None,
                        V(.9f, 1.15f), Pick(5));
             }
         }
@@ -201,7 +201,7 @@ public sealed partial class GoblinCity
     {
         // The skin index is always within GoblinModel.Skins, and tune is a fraction in [0, 10).
         var m = new GoblinModel(_rand.Next(GoblinModel.Skins.Length), hat: hat, carry: carry, size: size,
-            tune: (float)_rand.NextDouble() * 10f) { Act = act };
+            seed: (float)_rand.NextDouble() * 10f) { Act = act };
         _root.AddChild(m.Root);
         var fd = Dir(faceAng);
         // An explicit y sets absolute height; otherwise At(p, up) decides the height from p and

@@ -68,7 +68,7 @@ public sealed partial class GoblinCity
                     _c.Tube(fp - Vector3.Up * .3f, fh, .05f, .035f, Wood * .8f, 5, true);
                     Skull(fh + Vector3.Up * .1f, .36f, Face(Mathf.Atan2(_g.Y * side, _g.X * side)), j == 0);
                 }
-                Static(ce + _s * (o * 2.4f) + _g * (side * 1.5f), Mathf.Atan2(_g.Y * side, _g.X * side), GoblinAct.Stand, GoblinCarry.Spear, 1.2f);
+                Static(ce + _s * (o * 2.4f) + _g * (side * 1.5f), Mathf.Atan2(_g.Y * side, _g.X * side), GoblinAct.Stand, GoblinCarry.Spear, 1.2f, Pick(5));
             }
             // The board hangs 1.3 below the midpoint of the two tips, on ropes tied 1 to either
             // side of it and 0.75 above it.
@@ -193,7 +193,7 @@ public sealed partial class GoblinCity
                 _c.Ball(c + new Vector3(Mathf.Cos(a) * .95f, .3f, Mathf.Sin(a) * .95f), new(.55f, .75f, .5f), Stone * V(.7f, 1.1f), 7, new Basis(Vector3.Up, -a));
                 _c.Ball(c + new Vector3(Mathf.Cos(a + .26f) * .95f, .72f, Mathf.Sin(a + .26f) * .95f), new(.5f, .4f, .45f), Stone * V(.7f, 1.1f), 7, new Basis(Vector3.Up, -a));
             }
-            _gl.Ball(c + Vector3.Up * .5f, new(1.6f, .05f, 1.6f), Slime * .35f, 10);
+            _gl.Ball(c + Vector3.Up * .5f, new Vector3(1.6f, .05f, 1.6f), Slime * .35f, 10);
             _c.Pipe(new[] { c + new Vector3(-1.05f, -.3f, 0), c + new Vector3(-1.1f, 1.5f, 0), c + new Vector3(-.2f, 2.4f, 0.05f), c + new Vector3(.1f, 2.3f, 0) }, .08f, .04f, Wood, 6);
             _c.Tube(c + new Vector3(.1f, 2.3f, 0), c + new Vector3(.1f, 1.2f, 0), .012f, .012f, Sack * .5f, 3, true);
             _c.Lathe(new Transform3D(Basis.Identity, c + new Vector3(.1f, .95f, 0)),
@@ -205,7 +205,7 @@ public sealed partial class GoblinCity
             GoblinModel.Barrel(_c, new Transform3D(new Basis(Vector3.Up, V(0, 6)) * Basis.FromScale(new Vector3(s, s, s)), At(w)));
             // 40% of barrels get a goo top; of the rest, half get a second barrel lying on its
             // side, so about 30% overall.
-            if (Chance(.4f)) _gl.Ball(At(w, .95f * s), new(.66f * s, .04f, .66f * s), Goo[Pick(Goo.Length)] * .7f, 8);
+            if (Chance(.4f)) _gl.Ball(At(w, .95f * s), new Vector3(.66f * s, .04f, .66f * s), Goo[Pick(Goo.Length)] * .7f, 8);
             else if (Chance(.5f))
                 GoblinModel.Barrel(_c, new Transform3D(new Basis(Vector3.Up, V(0, 6)) * new Basis(Vector3.Back, 1.5707964f) * Basis.FromScale(new Vector3(s * .8f, s * .8f, s * .8f)), At(w + new Vector2(.9f, .2f), .36f)));
         }

@@ -225,7 +225,7 @@ public sealed partial class GoblinCity
     /// </summary>
     void PlanTowers()
     {
-        rc(Dir(_gateAng + Mathf.Pi / 2f) * 19.5f, 5.5f, 0, 5, 15.5f, 0, 1f);
+        AddTower(Dir(_gateAng + Mathf.Pi / 2f) * 19.5f, 5.5f, 0, 5, 15.5f, 0, 1f);
 
         // Each row gives the ring radius, the gd size, the kind and the number of towers.
         var tiers = new (float Offset, float Gd, int Kind, int Count)[]
@@ -253,7 +253,7 @@ public sealed partial class GoblinCity
                     // style cycles the fourth argument through 2 to 4 for kind 1 and 1 to 3 for
                     // kind 2. The fifth argument is gd times 2.3 to 2.9, or 2 to 2.5, and the sign
                     // of the last argument alternates.
-                    rc(pos, gd, kind, kind == 1 ? 2 + style % 3 : 1 + style % 3,
+                    AddTower(pos, gd, kind, kind == 1 ? 2 + style % 3 : 1 + style % 3,
                         kind == 1 ? gd * Mathf.Lerp(2.3f, 2.9f, lv) : gd * Mathf.Lerp(2f, 2.5f, lv), qy, (style % 2 == 0) ? 1f : -1f);
                     style++; break;
                 }
@@ -524,7 +524,7 @@ public sealed partial class GoblinCity
         _c.Pipe([hookBase, hookBase + Flat(Dir(ang), 0) * 0.45f + Vector3.Up * 0.35f, barEnd], 0.045f, 0.03f, Wood);
         _c.Tube(barEnd, hook + Vector3.Up * 0.14f, 0.008f, 0.008f, Dark * 2f);
         var lampCol = Chance(0.5f) ? new Color(0.7f, 1f, 0.35f) : new Color(1f, 0.6f, 0.2f);
-        _gl.Ball(hook, new(0.26f, 0.34f, 0.26f), lampCol, 8); // emissive
+        _gl.Ball(hook, new Vector3(0.26f, 0.34f, 0.26f), lampCol, 8); // emissive
         _c.Torus(hook + Vector3.Up * 0.15f, 0.08f, 0.018f, Iron * 2f, 7, 3);
     }
 
@@ -557,7 +557,7 @@ public sealed partial class GoblinCity
                 if (i % 5 == 2)
                 {
                     if (Chance(0.5f)) Skull(bot + Vector3.Up * 0.14f, 0.26f, Face(d), Chance(0.3f));
-                    else _gl.Ball(bot + Vector3.Up * 0.16f, new(0.2f, 0.26f, 0.2f), Chance(0.5f) ? new Color(0.7f, 1f, 0.35f) : new Color(1f, 0.6f, 0.2f), 7);
+                    else _gl.Ball(bot + Vector3.Up * 0.16f, new Vector3(0.2f, 0.26f, 0.2f), Chance(0.5f) ? new Color(0.7f, 1f, 0.35f) : new Color(1f, 0.6f, 0.2f), 7);
                 }
             }
             // Two ropes run from the previous post, with the second hanging 0.5 lower.
@@ -571,7 +571,7 @@ public sealed partial class GoblinCity
             var pos = Up3(t.P + Dir(d) * (r - 0.1f), yk - 0.2f);
             var lv = pos - Vector3.Up * l;
             _c.Tube(pos, lv, 0.008f, 0.008f, Dark * 2f);
-            if (Chance(0.6f)) _gl.Ball(lv - Vector3.Up * 0.12f, new(0.2f, 0.27f, 0.2f), Goo[Pick(Goo.Length)], 7);
+            if (Chance(0.6f)) _gl.Ball(lv - Vector3.Up * 0.12f, new Vector3(0.2f, 0.27f, 0.2f), Goo[Pick(Goo.Length)], 7);
             else _c.Ball(lv - Vector3.Up * 0.25f, new(0.16f, 0.55f, 0.03f), Rag * V(0.7f, 1.6f), 6, Face(d));
         }
         // Goblins on the deck, clear of bridge spans and the stair landing.

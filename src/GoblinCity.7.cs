@@ -180,6 +180,13 @@ public sealed partial class GoblinCity
                                      Up3(t.P + Dir(a) * (t.R - 0.2f), yy + 0.005f)),
                       Pill, Shelf * .5f, Cream * .9f, 10, true, 0f, 3, 0f);
         }
+        // True where the shaft wall stands at this angle and height: clear of the stave's stair and door gaps.
+        bool InFootprint(float ang, float y)
+        {
+            int j = Mod(Mathf.RoundToInt(Mathf.Wrap(ang - t.Yaw, 0f, Mathf.Tau) / (t.Turn * StaveAng)) - 3);
+            foreach (var (a, b) in gaps[j]) if (y > a - 0.6f && y < b + 0.6f) return false;
+            return true;
+        }
         // ---- glowing portholes and shelf scraps up the shaft ----
         var gc = Chance(0.35f) ? new Color(0.5f, 1f, 0.35f) : new Color(1f, 0.68f, 0.22f);
         // The count is the number of attempts, not items: candidates that fail InFootprint are

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using ZaltaNia.Rendering;
 
 namespace ZaltaNia;
 

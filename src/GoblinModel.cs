@@ -157,14 +157,14 @@ public sealed class GoblinModel
         {
             // The left arm stays relaxed and swinging while the right is raised and still, because
             // Hold's right swing defaults to 0.
-            case GoblinCarry.MoneyBag: Hold(relaxed, carryL, 0.55f); break;
+            case GoblinCarry.MoneyBag: case GoblinCarry.Bundle: Hold(relaxed, carryL, 0.55f); break;
             case GoblinCarry.BigSack: case GoblinCarry.Barrel: Hold(carryL, carryL, 0); break;
             case GoblinCarry.PotInHands: case GoblinCarry.GoldPot: Hold(carryR, carryR, 0); break;
             case GoblinCarry.Basket: case GoblinCarry.Jug: Hold(relaxed, new Vector3(2.75f, 0.28f, 0.25f), 0.5f); break;
             case GoblinCarry.FishStick: case GoblinCarry.BigMushroom: Hold(relaxed, new Vector3(0.5f, 0.1f, 2f), 0.5f); break;
             case GoblinCarry.Torch: Hold(relaxed, new Vector3(1.15f, 0.2f, 0.75f), 0.5f); break;
             case GoblinCarry.Spear: Hold(relaxed, new Vector3(0.7f, 0.25f, 1f), 0.4f); break;
-            case GoblinCarry.BoneClub: Hold(relaxed, new Vector3(-0.35f, 0.2f, 0.2f), 0.5f); break;
+            case GoblinCarry.BoneClub: case GoblinCarry.Hammer: Hold(relaxed, new Vector3(-0.35f, 0.2f, 0.2f), 0.5f); break;
             // Both arms hang low and nearly straight, each with a small 0.06 swing; among the
             // listed carries this is the only one whose right arm swings.
             case GoblinCarry.Buckets: Hold(new(0.05f, 0.3f, 0.12f), new(0.05f, 0.3f, 0.12f), 0.06f, 0.06f); break;
@@ -224,10 +224,10 @@ public sealed class GoblinModel
     private static Vector3 HandAt(int side, Vector3 pose)
     {
         float s = side == 0 ? -1f : 1f;
-        var arm = Basis.FromEuler(new Vector3(pose.X, 0, pose.Y * s), EulerOrder.YXZ);
+        var arm = Basis.FromEuler(new Vector3(pose.X, 0, pose.Y * s), EulerOrder.Yxz);
         return new Vector3(Shoulder.X * s, Shoulder.Y, Shoulder.Z)
              + arm * (new Vector3(0, -UpLen, 0)
-                    + Basis.FromEuler(new Vector3(pose.Z, 0, 0), EulerOrder.YXZ) * new Vector3(0, -ForeLen, 0));
+                    + Basis.FromEuler(new Vector3(pose.Z, 0, 0), EulerOrder.Yxz) * new Vector3(0, -ForeLen, 0));
     }
 
     // ---- meshes ----
@@ -538,6 +538,17 @@ public sealed class GoblinModel
                 c.Ball(tip + new Vector3(-0.03f, 0.01f, 0.02f), 0.085f, Bone, 6);
                 break;
             }
+            case GoblinCarry.Hammer:
+            {
+                var head = new Vector3(hr.X + 0.04f, -0.22f, hr.Z + 0.5f);
+                c.Tube(hr + new Vector3(0, 0.03f, -0.04f), head, 0.018f, 0.02f, Wood, 5);
+                c.Ball(head, new Vector3(0.2f, 0.1f, 0.1f), Iron * 1.6f, 6);
+                break;
+            }
+            case GoblinCarry.Bundle:
+                Bag(c, new Vector3(0.11f, 0.02f, UpLen), 0.42f, Rag, -0.25f);
+                c.Tube(new Vector3(0.11f, 0.36f, 0.11f), hr, 0.02f, 0.016f, Wood * 0.7f, 5);
+                break;
             case GoblinCarry.Buckets:
                 // Each bucket hangs 0.27 below its hand, with a hoop, a handle torus turned
                 // upright, and a flat glowing surface inside.
@@ -692,6 +703,12 @@ public sealed class GoblinModel
                 l = new Vector3(0.9f + Mathf.Max(0, Mathf.Sin(d)) * 0.6f, 0.1f, 0.7f);
                 r = new Vector3(0.9f + Mathf.Max(0, -Mathf.Sin(d)) * 0.6f, 0.1f, 0.7f);
                 dip = Mathf.Abs(Mathf.Sin(d * 0.5f)) * 0.02f;
+                break;
+            // A hatchet chop: the right arm rises and falls on a slow beat, the lean following it.
+            case GoblinAct.Hatchet:
+                float h = t * 3f + _seed * 4;
+                r = new Vector3(1.2f + Mathf.Sin(h) * 0.9f, 0.1f, 0.4f + Mathf.Max(0, Mathf.Sin(h)) * 0.6f);
+                lean = 0.3f + Mathf.Sin(h) * 0.08f;
                 break;
             // Lowers the torso to 0.13 and pitches both legs 1.45 rad forward, with a slow small
             // sway in the lean.

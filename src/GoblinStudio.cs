@@ -106,7 +106,7 @@ public static class GoblinStudio {
       var ms=new GoblinModel[carries.Length];
       // a ladle means mixing and drumsticks mean dancing; every other carry stands.
       for(int i=0;i<carries.Length;i++){ms[i]=new GoblinModel(i,i%6,carries[i],1,i){
-        Act=carries[i]==GoblinCarry.Ladle?GoblinAct.Mix:carries[i]==GoblinCarry.Drumsticks?GoblinAct.Dance:GoblinAct.Stand};
+        Act=carries[i]==GoblinCarry.Ladle?GoblinAct.Stir:carries[i]==GoblinCarry.Drumsticks?GoblinAct.Drum:GoblinAct.Stand};
         // six to a row, with integer division picking the row. For example, i=7 lands in column 1
         // at x=(1-2.5)*1.1=-1.65 and in row 1 at z=-1.6.
         scene.AddChild(ms[i].Root);ms[i].Root.Position=G((i%6-2.5f)*1.1f,i/6*-1.6f,0);ms[i].Root.Rotation=new(0,Mathf.Pi+.5f,0);}
@@ -167,7 +167,7 @@ public static class GoblinStudio {
       // looks along the curve of the deck.
       View("on the first deck",R(w.P+u.Rotated(1.2f)*(w.R+2.4f),y+1.7f),R(w.P+u.Rotated(2.4f)*(w.R+2.4f),y+1.5f),85);
       // the bridge views are made only when a bridge exists, and both use that bridge's own level.
-      if(city.Bridges.Count>0){var b=city.Bridges[0];int lv=b.lv;var p=b.a;var q=b.b;
+      if(city.Bridges.Count>0){var b=city.Bridges[0];int lv=b.Id;var p=b.A;var q=b.B;
         var n=(q-p).Normalized();View("along a bridge",R(p-n*1.5f,city.LevelY(lv)+1.7f),R(q, city.LevelY(lv)+1.2f),80);
         // (-n.Y,n.X) is perpendicular to the bridge, so this stands 14 off its middle, 4 above the
         // deck.
@@ -179,7 +179,7 @@ public static class GoblinStudio {
     if(spec=="street"){
       // needs at least four huts and at least one pot; the pot index is clamped to the last pot
       // when there are fewer than four.
-      var h0=city.Huts[3];var pt=city.Pots[Mathf.Min(3,city.Pots.Count-1)];var pp=pt.to;
+      var h0=city.Huts[3];var pt=city.Pots[Mathf.Min(3,city.Pots.Count-1)];var pp=pt.P;
       // 9 out along the hut's yaw, looking back at it.
       View("a hut",G(h0.P.X+Mathf.Cos(h0.Yaw)*9,h0.P.Y+Mathf.Sin(h0.Yaw)*9,1.7f),G(h0.P.X,h0.P.Y,2.6f),60);
       View("a pot",G(pp.X+2.6f,pp.Y+2.2f,1.6f),G(pp.X,pp.Y,.7f),55);
@@ -342,7 +342,7 @@ public static class GoblinStudio {
       // a second.
       dt=Mathf.Max(dt,.05f);
       m[0].Update(dt,Snakes.Mood.Coil,SandAt(0,0,0),0,Sand);
-      m[1].Update(dt,Snakes.Mood.Stir,SandAt(4,0,0),0,Sand);
+      m[1].Update(dt,Snakes.Mood.Rattle,SandAt(4,0,0),0,Sand);
       // rattles for the first .6 seconds, then strikes from then on.
       m[2].Update(dt,t<.6f?Snakes.Mood.Rattle:Snakes.Mood.Strike,SandAt(8,0,0),0,Sand);
       // round a circle of radius 1.6 about (0,8), in forty small steps per frame
@@ -353,7 +353,7 @@ public static class GoblinStudio {
         var z=SandAt(Mathf.Sin(B)*1.6f,8-Mathf.Cos(B)*1.6f,0);
         // each small step gets a fortieth of the frame, with a heading that turns as the angle
         // grows.
-        m[3].Update(dt/40,Snakes.Mood.Pull,z,-B-Mathf.Pi/2,Sand);}
+        m[3].Update(dt/40,Snakes.Mood.Crawl,z,-B-Mathf.Pi/2,Sand);}
       // grows to 1.44 at t=1.2, then holds, so the body moves from (5,8) to (5.72,7.568) and stays
       // there, dead.
       float drop=Mathf.Min(t,1.2f)*1.2f;

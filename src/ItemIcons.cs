@@ -10,4 +10,7 @@ namespace ZaltaNia;
 public static partial class ItemIcons
 {
     private static readonly Dictionary<ItemId, Texture2D> _cache = new();
+
+    /// <summary>The item's icon, or null where none is made (callers then draw its colour and short name).</summary>
+    public static Texture2D Get(ItemId id) => _cache.GetValueOrDefault(id);
 }

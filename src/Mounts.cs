@@ -1595,15 +1595,15 @@ public static class Mounts
 		// the input held until then.
 		var parts = new (float Dur, string Tag, float AxisY, MoveButtons Btn)[]
 		{
-			(5f,  "slow (Ctrl) with left button held",  1f, MoveButtons.Modifier | MoveButtons.Left),
+			(5f,  "slow (Ctrl) with left button held",  1f, MoveButtons.Crouch | MoveButtons.Primary),
 			(8f,  "flat out, no button",                1f, 0),
-			(14f, "left button 6 s",                    1f, MoveButtons.Left),
+			(14f, "left button 6 s",                    1f, MoveButtons.Primary),
 			(17f, "no button 3 s",                      1f, 0),
-			(20f, "right button 3 s",                   1f, MoveButtons.Right),
+			(20f, "right button 3 s",                   1f, MoveButtons.Aim),
 			(30f, "stopped 10 s",                       0f, 0),
 			(31f, "E held on the ground",               0f, 0),
 			(32f, "on again",                           0f, 0),
-			(38f, "left button 6 s",                    1f, MoveButtons.Left),
+			(38f, "left button 6 s",                    1f, MoveButtons.Primary),
 			(39f, "E held in the air",                  1f, 0),
 			(40f, "1 s after letting go",               0f, 0),
 			(52f, "12 s later",                         0f, 0),

@@ -15,24 +15,25 @@ public sealed class NetWriter : IDisposable
 	private readonly BinaryWriter _w;
 
 	public NetWriter() => _w = new BinaryWriter(_ms);
-	public void B(byte v) => _w.Write(v);
+	public NetWriter B(byte v) { _w.Write(v); return this; }
 	public void Bool(bool v) => _w.Write(v);
 	public void I16(short v) => _w.Write(v);
 	public void U16(ushort v) => _w.Write(v);
 	public void I32(int v) => _w.Write(v);
 	public void U32(uint v) => _w.Write(v);
-	public void I64(long v) => _w.Write(v);
+	public NetWriter I64(long v) { _w.Write(v); return this; }
 	public void F(float v) => _w.Write(v);
 	/// <summary>
 	/// Strings are length-prefixed UTF-8, and null is written as an empty string, so it reads back
 	/// as "".
 	/// </summary>
 	public void Str(string s) => _w.Write(s ?? "");
-	public void V3(Vector3 v)
+	public NetWriter V3(Vector3 v)
 	{
 		_w.Write(v.X);
 		_w.Write(v.Y);
 		_w.Write(v.Z);
+		return this;
 	}
 	public byte[] ToArray() => _ms.ToArray();
 

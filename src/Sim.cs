@@ -86,6 +86,7 @@ public enum LotKind : byte
 	Yard,
 	Paving,
 	Quay,
+	Rail,
 }
 
 /// <summary>
@@ -166,6 +167,21 @@ public enum PropKind : byte
 	DryRock,
 }
 
+/// <summary>
+/// One placed prop, stored by value. Trees, stones and ore can be gathered; bushes stand no
+/// collider, everything else does.
+/// </summary>
+public struct PropInstance
+{
+	public PropKind Kind;
+	public Godot.Vector3 Pos;
+	public float Yaw;
+	public float Scale;
+	public readonly bool IsTree => Kind is PropKind.Tree or PropKind.SnowTree or PropKind.BroadTree or PropKind.GiantTree;
+	public readonly bool Solid => Kind is not (PropKind.Bush or PropKind.DryBush);
+	public readonly bool Gatherable => IsTree || Kind is PropKind.Rock or PropKind.DryRock or PropKind.Ore;
+}
+
 public struct RiverHit
 {
 	public River River;
@@ -203,6 +219,12 @@ public enum ScorpionLoad : byte
 /// None is the default value 0.
 /// </summary>
 public enum SessionMode { None, DedicatedServer, Host, Client }
+
+/// <summary>What a witch-city statue is (Statue.Kind is an int): 0 a petrified goblin, 2 a dragon.</summary>
+public static class StatueKind
+{
+	public const int Goblin = 0, Dragon = 2;
+}
 
 public enum ToolKind : byte
 {

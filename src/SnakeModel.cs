@@ -292,11 +292,11 @@ public sealed class SnakeModel
         // s = -1 and 1 mirror each feature to the left and right of the head.
         foreach (float s in new[] { -1f, 1f })
         {
-            c1.Ball(new(.0235f * s, .0205f, -.064f), new(.022f, .006f, .03f), upper);           // eye shelf
-            c1.Ball(new(.0285f * s, .0125f, -.066f), new(.011f, .011f, .013f), new(.80f, .66f, .26f, 1), 10);  // cat eye
-            c1.Ball(new(.0333f * s, .0125f, -.0665f), new(.0035f, .0098f, .0042f), new(.01f, .01f, .01f, 1), 6); // slit
-            c1.Ball(new(.0125f * s, .011f, -.1115f), new(.0045f, .0045f, .004f), ring, 6);     // pit
-            c1.Ball(new(.0215f * s, .006f, -.092f), new(.0055f, .0055f, .0055f), ring, 6);     // labial
+            c1.Ball(new(.0235f * s, .0205f, -.064f), new Vector3(.022f, .006f, .03f), upper);           // eye shelf
+            c1.Ball(new(.0285f * s, .0125f, -.066f), new Vector3(.011f, .011f, .013f), new(.80f, .66f, .26f, 1), 10);  // cat eye
+            c1.Ball(new(.0333f * s, .0125f, -.0665f), new Vector3(.0035f, .0098f, .0042f), new(.01f, .01f, .01f, 1), 6); // slit
+            c1.Ball(new(.0125f * s, .011f, -.1115f), new Vector3(.0045f, .0045f, .004f), ring, 6);     // pit
+            c1.Ball(new(.0215f * s, .006f, -.092f), new Vector3(.0055f, .0055f, .0055f), ring, 6);     // labial
         }
         _headMesh = c1.Mesh();
         var c2 = new Clay { Grain = .04f }; Add(c2, false); _jawMesh = c2.Mesh();

@@ -75,6 +75,9 @@ namespace ZaltaNia
 			["TOWN HALL"] = new[] { "bench", "pot", "bench" },
 			["FERRY"] = new[] { "buoy", "bench", "crate" },
 		};
+		/// <summary>What a storey's walls are made of; Board is the default.</summary>
+		enum Wall { Board, Stone, Rubble, Plaster, Frame, Adobe, Log }
+
 		/// <summary>
 		/// Defaults for one town's look. Ground holds a single default Wall element, and Upper,
 		/// Roofs, Tints and Cloths each start with one or two choices.
@@ -481,7 +484,8 @@ namespace ZaltaNia
 					Frame * new Transform3D(Basis.Identity, new Vector3(0f, baseY + rise * 0.3f, 0f))));
 			}
 
-			public void Cloth(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color one, Color? two = null, int stripes = 1, float sag = 0f)
+			/// <summary>both: seen from both sides; billow pushes the middle out across the cloth.</summary>
+			public void Cloth(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color one, Color? two = null, int stripes = 1, float sag = 0f, bool both = true, float billow = 0f)
 			{
 				string was = Force;
 				Force = "cloth";
@@ -502,14 +506,15 @@ namespace ZaltaNia
 					{
 						// Each strip bends at its middle, which is lowered by sag; a–b is the top
 						// edge and d–c the bottom.
-						Vector3 mid0 = (top0 + bot0) * 0.5f - new Vector3(0f, sag, 0f);
-						Vector3 mid1 = (top1 + bot1) * 0.5f - new Vector3(0f, sag, 0f);
-						Quad(top0, top1, mid1, mid0, col);
-						Quad(mid0, mid1, bot1, bot0, col);
+						Vector3 puff = (b - a).Cross(d - a).Normalized() * billow - new Vector3(0f, sag, 0f);
+						Vector3 mid0 = (top0 + bot0) * 0.5f + puff;
+						Vector3 mid1 = (top1 + bot1) * 0.5f + puff;
+						Quad(top0, top1, mid1, mid0, col, both);
+						Quad(mid0, mid1, bot1, bot0, col, both);
 					}
 					else
 					{
-						Quad(top0, top1, bot1, bot0, col);
+						Quad(top0, top1, bot1, bot0, col, both);
 					}
 				}
 				Force = was;
@@ -545,10 +550,15 @@ namespace ZaltaNia
 				Force = was;
 			}
 
+			/// <summary>A line of points, joined by poles of radius r.</summary>
+			public void PolyStrip(Vector3[] pts, Color color, float r, int sides)
+			{
+				for (int i = 0; i + 1 < pts.Length; i++) Pole(pts[i], pts[i + 1], r, color, sides);
+			}
+
 			public void Bunting(Vector3 a, Vector3 b, Color[] colours, float sag = 0.5f, float size = 0.34f)
 			{
-				// A parabolic droop that is zero at both ends and exactly sag at t = 0.5.
-				Vector3 At(float t) => a.Lerp(b, t) - new Vector3(0f, sag * 4f * t * (1f - t), 0f);
+				Vector3 At(float t) => Droop(a, b, sag, t);
 
 				float len = (b - a).Length();
 				// For example, a span of 5 gives round(5/0.62) = 8 flags, and there are never

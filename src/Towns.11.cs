@@ -417,11 +417,15 @@ namespace ZaltaNia
                 => DoorSpecs.Add((Frame * new Transform3D(Basis.Identity, hinge), w, h, color));
 
             /// <summary>A box, solid unless told otherwise.</summary>
-            public void Box(Vector3 at, Vector3 size, Color color, bool solid = true, float yaw = 0)
+            public void Box(Vector3 at, Vector3 size, Color color, bool solid = true, float yaw = 0) => BoxUV(at, size, color, solid, yaw);
+
+            /// <summary>A box turned by a whole basis before its yaw, e.g. a clock dial. The kit
+            /// carries no UVs, so the texture scale uv is not used.</summary>
+            public void BoxUV(Vector3 at, Vector3 size, Color color, bool solid = true, float yaw = 0, float uv = 0, Basis? turn = null)
             {
                 // The unscaled transform is kept for the collider; only the render copy below is
                 // scaled.
-                var xf = new Transform3D(new Basis(Vector3.Up, yaw), at);
+                var xf = new Transform3D((turn ?? Basis.Identity) * new Basis(Vector3.Up, yaw), at);
                 // The cached box is unit-sized, so scaling by `size` gives exact dimensions.
                 Emit(Prim("box", () => new BoxMesh { Size = Vector3.One }), xf.ScaledLocal(size), color, false);
                 // The collider takes `size` on the shape itself, because physics shapes should not

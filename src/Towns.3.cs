@@ -40,7 +40,7 @@ public static partial class Towns
 		var stone = Shade(st.Stone, rng, 0.07f);
 		// Masonry and rubble use the shaded stone colour, log uses the first tint unshaded, and
 		// every other wall uses the random tint.
-		Color groundC = gf is Wall.Masonry or Wall.Rubble ? stone
+		Color groundC = gf is Wall.Stone or Wall.Rubble ? stone
 			: gf == Wall.Log ? st.Tints[0] : tint;
 		// Board over board reuses the ground tint so the two storeys match; every other case draws
 		// and shades a fresh tint.

@@ -332,6 +332,14 @@ public static partial class Towns
         }
     }
 
+    /// A town kind's palette; Snow puts snow on its roofs.
+    sealed class Look
+    {
+        public Color[] Walls;
+        public Color Trim, Roof, Floor, Stone;
+        public bool Snow;
+    }
+
     /// The colours one kind of town is built in.
     static Look LookOf(TownKind kind)
     {

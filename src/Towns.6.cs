@@ -180,6 +180,11 @@ namespace ZaltaNia
                 case LotKind.Yard:
                     Yard(k, town, look, st, rng, w, d, lot.Trade);
                     return true;
+                case LotKind.Rail:
+                    // A run of track down the lot's depth: sleepers across, two iron rails along.
+                    k.As("wood", () => { for (float z = 0.45f - d * 0.5f; z < d * 0.5f; z += 0.9f) k.Box(new Vector3(0, 0.06f, z), new Vector3(2.4f, 0.12f, 0.24f), look.Trim, false); });
+                    k.As("iron", () => { foreach (float x in new[] { -0.72f, 0.72f }) k.Box(new Vector3(x, 0.17f, 0), new Vector3(0.08f, 0.1f, d), Iron, false); });
+                    return true;
                 case LotKind.Quay:
                     Quay(k, look, rng, w, d);
                     return true;
@@ -297,6 +302,22 @@ namespace ZaltaNia
             // The cylinder is 3.3 tall and centred at 1.65, so its base rests on the ground.
             k.Shapes.Add(((Shape3D)new CylinderShape3D { Radius = 0.12f, Height = 3.3f }, k.Frame * new Transform3D(Basis.Identity, new Vector3(0, 1.65f, 0))));
             k.Light(new Vector3(0, wood ? 2.6f : 2.98f, -0.72f), 12f, 1.9f);
+        }
+
+        // a point a fraction t along a rope from a to b that droops by sag at its middle
+        static Vector3 Droop(Vector3 a, Vector3 b, float sag, float t) => a.Lerp(b, t) - new Vector3(0f, sag * 4f * t * (1f - t), 0f);
+
+        // a point a fraction t along a rope hung at height h between posts at p and q, drooping 3% of the span
+        static Vector3 Eye(Vector3 p, Vector3 q, float h, float t) =>
+            Droop(new Vector3(p.X, h, p.Z), new Vector3(q.X, h, q.Z), 0.03f * (q - p).Length(), t);
+
+        // that rope as a line of points, about n segments
+        static Vector3[] sgEyes(Vector3 p, Vector3 q, float h, float n)
+        {
+            int m = Mathf.Max(2, Mathf.CeilToInt(n));
+            var pts = new Vector3[m + 1];
+            for (int i = 0; i <= m; i++) pts[i] = Eye(p, q, h, (float)i / m);
+            return pts;
         }
 
         // a string of lanterns hung on a rope between two posts, every third

@@ -76,7 +76,7 @@ namespace ZaltaNia
             // goblin therefore comes up 3 times in 8, and a money bag 2 times in 8.
             var creature = new GoblinModel(R.Next(GoblinModel.Skins.Length), R.Next(6),
                 holds[R.Next(holds.Length)], st.Size, f(0f, 10f))
-            { Act = st.Kind == 0 && R.Next(3) == 0 ? GoblinAct.Hatchet : GoblinAct.Idle };
+            { Act = st.Kind == 0 && R.Next(3) == 0 ? GoblinAct.Hatchet : GoblinAct.Stand };
             holder.AddChild(creature.Root);
             // A random phase between 0 and 20 means statues of the same style can still freeze at
             // different points of the idle cycle.

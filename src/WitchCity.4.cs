@@ -11,7 +11,6 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using static ZaltaNia.Cb;
 
 namespace ZaltaNia {
 
@@ -119,9 +118,9 @@ public sealed partial class WitchCity {
 			// Yaw of atan2(-x, -z) points the player's -Z forward along dv, toward the target.
 			p.Yaw = Mathf.Atan2(-dv.X, -dv.Y);
 			p.Pitch = 0;
-			// The lambda is static and captures nothing; on each input tick it sets the first
-			// input byte to 127.
-			p.BotInput = static st => { st.Input[0] = 127; };
+			// The lambda is static and captures nothing; on each input tick it holds full
+			// forward.
+			p.BotInput = static (ref MoveInput st) => { st.MoveY = 1f; };
 			return;
 		}
 		if (_wtPath == null) { return; }
@@ -142,7 +141,7 @@ public sealed partial class WitchCity {
 		goal = _wtPath[_wtWp] - feet;
 		p.Yaw = Mathf.Atan2(-goal.X, -goal.Z);
 		p.Pitch = 0;
-		p.BotInput = static st => { st.Input[0] = 126; };
+		p.BotInput = static (ref MoveInput st) => { st.MoveY = 126f / 127f; };
 	}
 
 	// A mirror, almost: cold glass with a faint blue glow that reads as dark water from a distance
@@ -320,7 +319,7 @@ public sealed partial class WitchCity {
 
 	// A round drum at p from y0 to y1, in bands with dark joints between them when band is set, and capped with `top` when given
 	private void Drum(Clay c, Vector2 p, float r, float y0, float y1, int sides, Color a, Color b, float band = 0, Color? top = null, float turn = 0) {
-		var o = new Transform3D(new Basis(Vector3.Up, turn), Up3(p));
+		var o = new Transform3D(new Basis(Vector3.Up, turn), Up3(p, 0));
 		if (band <= 0f) {
 			c.Lathe(o, new[] { (r, y0), (r, y1) }, a, b, sides);
 		} else {
@@ -348,8 +347,8 @@ public sealed partial class WitchCity {
 		// Straight up and straight down are handled apart, since a rotation from Up onto its exact
 		// opposite has no single axis. A random spin of up to one radian about the shard's axis
 		// varies the facets.
-		var axis = new Basis(dir.Y > .9995f ? Basis.Identity
-			: dir.Y < -.9995f ? new Basis(Vector3.Right, Mathf.Pi) : new Basis(new Quaternion(Vector3.Up, dir)));
+		var axis = dir.Y > .9995f ? Basis.Identity
+			: dir.Y < -.9995f ? new Basis(Vector3.Right, Mathf.Pi) : new Basis(new Quaternion(Vector3.Up, dir));
 		c.Lathe(new Transform3D(axis * new Basis(Vector3.Up, V(0, 1f)), foot),
 			new[] { (r * .85f, 0f), (r, h * .14f), (r * .7f, h * .68f), (0f, h) }, lo, hi, sides);
 	}
@@ -384,7 +383,7 @@ public sealed partial class WitchCity {
 				return (x * ((i - 1) * bw) + Vector3.Down * drop + outn + outn * Mathf.Sin(t * 5 + i), Vector3.Back,
 					(i == 1 ? RoyalHi : Royal) * (1f - .25f * t));
 			});
-		cloth.Tube(x * (-w * .56f) + outn * 1.5f, x * (w * .56f) + outn * 1.5f, .05f, .05f, Silver, sides: 5, cap: true);
+		cloth.Tube(x * (-w * .56f) + outn * 1.5f, x * (w * .56f) + outn * 1.5f, .05f, .05f, Silver, seg: 5, caps: true);
 		// a six-spoked snowflake a third of the height down
 		var body = Vector3.Down * (h * .36f) + outn * 2.5f;
 		// Three bars at 0°, 60° and 120° through one centre make the six spokes, each w * 0.6 long

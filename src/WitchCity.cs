@@ -113,7 +113,7 @@ public sealed partial class WitchCity
     static int _wtStep, _wtWp, _wtTrial, _wtDone, _wtBad;
     static float _wtT, _wtPhaseT, _wtWorst, _wtPen;
     static List<Vector3> _wtPath;
-    static List<(string, Vector3, Vector2)> _wtTrials;
+    static List<(string What, Vector3 From, Vector2 Toward)> _wtTrials;
     static StandardMaterial3D _iceMat, _clearMat;
 
     Node3D _root, _far, _near;
@@ -348,7 +348,7 @@ public sealed partial class WitchCity
         }
         // the two turrets flanking the gate
         foreach (float side in new[] { 1.3f, -1.3f })
-            Cyl(Dir(_gAng + side * SegAng) * (Wall + 5.5f), 6.5f, GateY - 3f, WallY + 13f, Look.Gate,
+            Cyl(Dir(_gAng + side * SegAng) * (Wall + 5.5f), 6.5f, GateY - 3f, WallY + 13f, Look.Bastion,
                 side > 0 ? 1000 : 1001);
 
         // inside stairs up onto the walkway

@@ -109,7 +109,7 @@ public static class Wizard
   {
     // When headless, it needs no shader or texture: it uses vertex colour only when no paint is
     // given, keeps the roughness and drops the other parameters.
-    if (Game.IsHeadless) return PropMeshes.Lit(paint ?? new Color(1, 1, 1), vertex: paint == null, rough: rough);
+    if (Game.IsHeadless) return PropMeshes.Lit(paint ?? new Color(1, 1, 1), vertexColor: paint == null, roughness: rough);
     _shader ??= new Shader { Code = ShaderCode };
     _weave ??= Weave();
     var m = new ShaderMaterial { Shader = _shader };

@@ -52,7 +52,7 @@ public sealed class WolfModel
     w.Ball(pv + new Vector3(0, 0.84f, ShoulderZ), new(0.50f, 0.60f, 0.70f), Shade, 12, null, Fur);   // chest, deep
     w.Tube(pv + new Vector3(0, 0.82f, -0.25f), pv + new Vector3(0, Hip, 0.36f), 0.25f, 0.21f, Shade, 10, false, Fur);   // ruff pulling forward
     w.Ball(pv + new Vector3(0, Hip, 0.36f), new(0.44f, 0.50f, 0.52f), Shade, 10, null, Fur);        // grown-in nape, tight behind the head
-    w.Ball(pv + new Vector3(0, 1.03f, 0.02f), new(0.26f, 0.10f, 0.95f), Back, 8);       // dark saddle
+    w.Ball(pv + new Vector3(0, 1.03f, 0.02f), new Vector3(0.26f, 0.10f, 0.95f), Back, 8);       // dark saddle
     w.Tube(pv + new Vector3(0, 0.92f, -0.48f), pv + new Vector3(0, 1.16f, -0.80f), 0.21f, 0.15f, Fur, 9, false);   // neck
     for (int i = 0; i < 14; i++)                           // fur tufts ringing the neck
     {
@@ -67,17 +67,17 @@ public sealed class WolfModel
 
     _head = new Node3D { Name = "Head", Position = pv + new Vector3(0, 1.18f, -0.8f) }; _body.AddChild(_head);
     Clay c = new() { Grain = 0.06f }, eyes = new() { Grain = 0 };
-    c.Ball(new(0, 0.02f, -0.04f), new(0.30f, 0.27f, 0.32f), Fur, 10);                    // skull
+    c.Ball(new(0, 0.02f, -0.04f), new Vector3(0.30f, 0.27f, 0.32f), Fur, 10);                    // skull
     c.Lathe(new Transform3D(new Basis(Vector3.Right, -Mathf.Pi / 2 + 0.12f), new(0, -0.01f, -0.12f)),
-      [(0.105f, 0f), (0.085f, 0.16f), (0.06f, 0.30f), (0.045f, 0.34f), (0f, 0.355f)], Fur, Fur * 0.96f, seg: 8, cap: true);  // muzzle
-    c.Ball(new(0, -0.035f, -0.465f), new(0.07f, 0.055f, 0.06f), Dark, 6);               // nose
+      [(0.105f, 0f), (0.085f, 0.16f), (0.06f, 0.30f), (0.045f, 0.34f), (0f, 0.355f)], Fur, Fur * 0.96f, seg: 8);  // muzzle
+    c.Ball(new(0, -0.035f, -0.465f), new Vector3(0.07f, 0.055f, 0.06f), Dark, 6);               // nose
     foreach (float s in new[] { 1f, -1f })
     {
       c.Lathe(new Transform3D(new Basis(Vector3.Back, -s * 0.28f) * new Basis(Vector3.Right, -0.15f), new(s * 0.10f, 0.11f, 0.02f)),
         [(0.065f, 0f), (0.05f, 0.09f), (0f, 0.19f)], Fur, Back, seg: 5);                     // ears splayed OUT + back
-      eyes.Ball(new(s * 0.085f, 0.055f, -0.155f), new(0.042f, 0.032f, 0.030f), Eye, 6);  // the eye GLOWS
+      eyes.Ball(new(s * 0.085f, 0.055f, -0.155f), new Vector3(0.042f, 0.032f, 0.030f), Eye, 6);  // the eye GLOWS
       c.Ball(new(s * 0.085f, 0.085f, -0.150f), new(0.07f, 0.03f, 0.05f), Back, 5, new Basis(Vector3.Back, -s * 0.35f));  // brow, tilted outward: the predator stare
-      c.Ball(new(s * 0.12f, -0.030f, 0f), new(0.14f, 0.2f, 0.2f), Fur, 6);              // cheek taking the muzzle taper in
+      c.Ball(new(s * 0.12f, -0.030f, 0f), new Vector3(0.14f, 0.2f, 0.2f), Fur, 6);              // cheek taking the muzzle taper in
     }
     // One ArrayMesh holds both builds: the fur, nose, ears and brows use Clay.Mat, and the
     // gloss-free eyes use Clay.Glow.
@@ -85,8 +85,8 @@ public sealed class WolfModel
     _jaw = new Node3D { Name = "Jaw", Position = new Vector3(0, -0.075f, -0.13f) }; _head.AddChild(_jaw);
     Clay j = new() { Grain = 0.05f };
     j.Lathe(new Transform3D(new Basis(Vector3.Right, -Mathf.Pi / 2) * Basis.FromScale(new Vector3(1, 1, 0.5f)), Vector3.Zero),
-      [(0.075f, 0f), (0.055f, 0.20f), (0.035f, 0.29f), (0f, 0.30f)], Fur * 0.9f, Fur, seg: 7, cap: true);   // jaw
-    j.Ball(new(0, 0.022f, -0.14f), new(0.070f, 0.012f, 0.24f), Gum, 6);                 // gum line
+      [(0.075f, 0f), (0.055f, 0.20f), (0.035f, 0.29f), (0f, 0.30f)], Fur * 0.9f, Fur, seg: 7);   // jaw
+    j.Ball(new(0, 0.022f, -0.14f), new Vector3(0.070f, 0.012f, 0.24f), Gum, 6);                 // gum line
     foreach (float s in new[] { 1f, -1f })
       j.Tube(new(s * 0.030f, 0.02f, -0.26f), new(s * 0.030f, 0.075f, -0.265f), 0.012f, 0, Tooth, 4);  // fangs
     _jaw.AddChild(new MeshInstance3D { Mesh = j.Mesh() });
@@ -99,7 +99,7 @@ public sealed class WolfModel
     _tail2 = new Node3D { Position = new Vector3(0, -0.20f, 0.26f) }; _tail.AddChild(_tail2);
     Clay t2 = new() { Grain = 0.09f };
     t2.Lathe(new Transform3D(new Basis(new Quaternion(Vector3.Up, new Vector3(0, -0.72f, 0.69f).Normalized())), Vector3.Zero),
-      [(0.11f, 0f), (0.13f, 0.16f), (0.08f, 0.36f), (0f, 0.48f)], Fur, Shade, seg: 7, cap: true);  // brush: dark-tipped
+      [(0.11f, 0f), (0.13f, 0.16f), (0.08f, 0.36f), (0f, 0.48f)], Fur, Shade, seg: 7);  // brush: dark-tipped
     _tail2.AddChild(new MeshInstance3D { Mesh = t2.Mesh() });
 
     // legs — [0..1] hind, [2..3] front; each an upper segment with the lower one hung from its knee
@@ -111,12 +111,12 @@ public sealed class WolfModel
       Clay u = new() { Grain = 0.08f };
       // The tube ends at the same point where the lower node is placed below, so the lower segment
       // hangs from it; change the two together.
-      u.Tube(new(0, 0.06f, 0), new(0, -Upper, hind ? 0.03f : -0.05f), hind ? 0.10f : 0.13f, 0.065f, Fur, 7, cut: true, cap: Fur);
+      u.Tube(new(0, 0.06f, 0), new(0, -Upper, hind ? 0.03f : -0.05f), hind ? 0.10f : 0.13f, 0.065f, Fur, 7, caps: true, top: Fur);
       _up[i].AddChild(new MeshInstance3D { Mesh = u.Mesh() });
       _low[i] = new Node3D { Position = new Vector3(0, -Upper, hind ? 0.03f : -0.05f) }; _up[i].AddChild(_low[i]);
       Clay l = new() { Grain = 0.08f };
-      l.Tube(Vector3.Zero, new(0, -Lower + 0.05f, hind ? -0.03f : 0.05f), 0.06f, 0.045f, Fur, 6, cut: true, cap: Sock);
-      l.Ball(new(0, -Lower - 0.005f, (hind ? -0.03f : 0.05f) - 0.05f), new(0.12f, 0.09f, 0.18f), Sock, 6);   // cuffed hock/pastern
+      l.Tube(Vector3.Zero, new(0, -Lower + 0.05f, hind ? -0.03f : 0.05f), 0.06f, 0.045f, Fur, 6, caps: true, top: Sock);
+      l.Ball(new(0, -Lower - 0.005f, (hind ? -0.03f : 0.05f) - 0.05f), new Vector3(0.12f, 0.09f, 0.18f), Sock, 6);   // cuffed hock/pastern
       _low[i].AddChild(new MeshInstance3D { Mesh = l.Mesh() });
     }
     // One step at rest gives the parts their standing pose, such as the front legs' bent knee,
