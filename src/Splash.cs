@@ -43,6 +43,7 @@ public partial class Splash : Control
     {
         if (_gone) return;
         _gone = true;
+        Game.Log("Splash done: opening the main menu.");
         Scenes.Go(Boot.MenuScene);
     }
 }

@@ -181,7 +181,6 @@ public partial class World : Node3D
         {
             _quitting = true;
             Game.Log($"Run of {Game.Args.RunSeconds} s over.");
-            if (Game.RunsServerLogic) Save();
             Scenes.Quit(0);
         }
     }

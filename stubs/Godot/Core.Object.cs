@@ -96,7 +96,7 @@ namespace Godot
             for (var t = GetType(); f == null && t != null; t = t.BaseType)
                 f = t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
                     .FirstOrDefault(x => Norm(x.Name) == Norm(signal) && typeof(Delegate).IsAssignableFrom(x.FieldType));
-            if (f?.GetValue(this) is Delegate d) Invoke(d, args);
+            if (f?.GetValue(this) is Delegate d) foreach (var one in d.GetInvocationList()) Invoke(one, args);
             return f == null ? Error.DoesNotExist : Error.Ok;
         }
 
