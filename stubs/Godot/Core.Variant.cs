@@ -70,7 +70,7 @@ namespace Godot
                 };
                 return t.IsEnum ? Enum.ToObject(t, v) : v;
             }
-            return t.IsValueType ? Activator.CreateInstance(t) : null;
+            return t.IsValueType ? Activator.CreateInstance(t) : t.IsArray ? System.Array.CreateInstance(t.GetElementType(), 0) : null;
         }
 
         public T As<T>() => (T)To(typeof(T));
