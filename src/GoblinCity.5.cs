@@ -68,7 +68,7 @@ public sealed partial class GoblinCity
                     _c.Tube(fp - Vector3.Up * .3f, fh, .05f, .035f, Wood * .8f, 5, true);
                     Skull(fh + Vector3.Up * .1f, .36f, Face(Mathf.Atan2(_g.Y * side, _g.X * side)), j == 0);
                 }
-                Static(ce + _s * (o * 2.4f) + _g * (side * 1.5f), Mathf.Atan2(_g.Y * side, _g.X * side), GoblinAct.Stand, GoblinCarry.Spear, 1.2f, Pick(5));
+                Static(ce + _s * (o * 2.4f) + _g * (side * 1.5f), Mathf.Atan2(_g.Y * side, _g.X * side), GoblinAct.Stand, GoblinCarry.Spear, 1.2f, 1);
             }
             // The board hangs 1.3 below the midpoint of the two tips, on ropes tied 1 to either
             // side of it and 0.75 above it.

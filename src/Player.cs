@@ -518,7 +518,7 @@ public partial class Player : CharacterBody3D
 		if (_testJump && _tick % 72 < 6) i.Buttons |= MoveButtons.Jump; // ~1.2 s pulse
 		if (_testRoll && _tick % 120 < 6) i.Buttons |= MoveButtons.Roll;
 		// During the mount animation, movement is zeroed and every button except Primary and
-		// Secondary is cleared, keeping the body inside the motion.
+		// Aim is cleared, keeping the body inside the motion.
 		if (MountAnimating) { i.MoveX = i.MoveY = 0; i.Buttons &= MoveButtons.Primary | MoveButtons.Aim; }
 		return i;
 	}

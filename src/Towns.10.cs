@@ -558,7 +558,8 @@ namespace ZaltaNia
 
 			public void Bunting(Vector3 a, Vector3 b, Color[] colours, float sag = 0.5f, float size = 0.34f)
 			{
-				Vector3 At(float t) => Droop(a, b, sag, t);
+				// A parabolic droop that is zero at both ends and exactly sag at t = 0.5.
+				Vector3 At(float t) => a.Lerp(b, t) - new Vector3(0f, sag * 4f * t * (1f - t), 0f);
 
 				float len = (b - a).Length();
 				// For example, a span of 5 gives round(5/0.62) = 8 flags, and there are never

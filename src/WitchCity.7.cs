@@ -1,11 +1,9 @@
 /*
- * The castle's life and the drawing of its structural parts. Draw turns one planned Part into
- * geometry by its Look, with the Plain, Masonry, Drum and Shard helpers; GardenLooks, MakeWolves and
- * MakeWisps dress the garden and add the moving things. Tick runs every frame: it drains the queued
- * building work a few milliseconds at a time, walks the White Witch along her Round (watching,
- * casting, sitting on her throne) and animates flames, lights, banners, wisps, wolves and the Heart.
- * The cloth cell functions shape the witch's hem, cloak, lap and hair for Clay.Sheet. Verify walks
- * the castle's routes against its solids and reports them; SolidTrials lists walk-into tests.
+ * The drawing of the castle's structural parts and its moving things. Draw turns one planned Part
+ * into geometry by its Look, with the Plain, Masonry, Drum and Shard helpers; GardenLooks,
+ * MakeWolves and MakeWisps dress the garden and add the moving things. The cloth cell functions
+ * shape the witch's hem, cloak, lap and hair for Clay.Sheet. Tick, Verify and SolidTrials are in
+ * WitchCity.8.cs.
  */
 using System;
 using System.Collections.Generic;

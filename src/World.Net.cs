@@ -73,13 +73,12 @@ public partial class World
         _mp.SendBytes(data, 1, MultiplayerPeer.TransferModeEnum.Unreliable, 1);
     }
 
-    void OnPeerJoined(long peer) { }
-
     void OnPeerLeft(long peer)
     {
         if (!Game.RunsServerLogic || !Players.Remove(peer, out var p)) return;
         Game.Log($"{p.PlayerName} left (peer {peer})");
         KeepPlayer(peer, p);
+        Save();
         _bags.Remove(peer);
         _openChest.Remove(peer);
         Mounts.Unseat(p);

@@ -51,7 +51,6 @@ public partial class World : Node3D
         _console?.Stop();
         if (Net.I != null)
         {
-            Net.I.PeerJoined -= OnPeerJoined;
             Net.I.PeerLeft -= OnPeerLeft;
             Net.I.ServerDisconnected -= OnServerGone;
         }
@@ -67,7 +66,6 @@ public partial class World : Node3D
         if (net && _mp != null) _mp.PeerPacket += OnPacket;
         if (Net.I != null)
         {
-            Net.I.PeerJoined += OnPeerJoined;
             Net.I.PeerLeft += OnPeerLeft;
             Net.I.ServerDisconnected += OnServerGone;
         }
