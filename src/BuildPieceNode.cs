@@ -36,6 +36,8 @@ public partial class BuildPieceNode : StaticBody3D
 
 	private Node3D _hinge;            // door pivot
 	private float _hingeTarget;       // radians about Y
+	private CollisionShape3D _slab;   // the door's shape: a body's own child, moved with the hinge
+	private Transform3D _slabAt;
 
 	public static BuildPieceNode Create(BuildPiece piece)
 	{
@@ -82,6 +84,9 @@ public partial class BuildPieceNode : StaticBody3D
 				AddBox(_hinge, new Vector3(1.1f, 2.15f, 0.1f),
 					new Vector3(0.55f, 1.1f, 0), WoodDark);
 				AddBox(_hinge, new Vector3(0.12f, 0.12f, 0.2f), new Vector3(0.95f, 1.05f, 0), Metal, false);
+				// A shape collides only as the body's direct child, so the slab's moves there.
+				_slab = _hinge.GetChild<CollisionShape3D>(1); _slabAt = _slab.Transform;
+				_hinge.RemoveChild(_slab); AddChild(_slab);
 				// A door built in the open state snaps straight to that angle instead of animating
 				// from closed.
 				_hingeTarget = Piece.State == StateOpen ? -DoorOpenAngle : 0f;
@@ -157,6 +162,7 @@ public partial class BuildPieceNode : StaticBody3D
 			// Stops rewriting the rotation once it is within 0.001 rad of the target.
 			if (Mathf.Abs(cur - _hingeTarget) > 0.001f)
 				_hinge.Rotation = new Vector3(0, Mathf.MoveToward(cur, _hingeTarget, (float)delta * DoorSpeed), 0);
+			_slab.Transform = _hinge.Transform * _slabAt;
 		}
 	}
 
