@@ -10,10 +10,12 @@ namespace Godot
         Transform3D _local = Transform3D.Identity;
         Vector3 _rot, _scale = Vector3.One;
         bool _partsValid = true;
+        internal uint StubMoves; // counts changes of the local transform
+        internal virtual void StubMoved() => StubMoves++;
 
-        public Transform3D Transform { get => _local; set { _local = value; _partsValid = false; } }
-        public Vector3 Position { get => _local.Origin; set => _local.Origin = value; }
-        public Basis Basis { get => _local.Basis; set { _local.Basis = value; _partsValid = false; } }
+        public Transform3D Transform { get => _local; set { _local = value; _partsValid = false; StubMoved(); } }
+        public Vector3 Position { get => _local.Origin; set { _local.Origin = value; StubMoved(); } }
+        public Basis Basis { get => _local.Basis; set { _local.Basis = value; _partsValid = false; StubMoved(); } }
         public Quaternion Quaternion { get => _local.Basis.GetRotationQuaternion(); set => Basis = new Basis(value) * Basis.FromScale(Scale); }
         public Vector3 Rotation { get { Parts(); return _rot; } set { Parts(); _rot = value; Compose(); } }
         public Vector3 Scale { get { Parts(); return _scale; } set { Parts(); _scale = value; Compose(); } }
@@ -33,7 +35,7 @@ namespace Godot
             _partsValid = true;
         }
 
-        void Compose() => _local.Basis = Basis.FromEuler(_rot) * Basis.FromScale(_scale);
+        void Compose() { _local.Basis = Basis.FromEuler(_rot) * Basis.FromScale(_scale); StubMoved(); }
 
         public Node3D GetParentNode3D() => TopLevel ? null : GetParent() as Node3D;
 

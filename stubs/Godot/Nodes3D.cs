@@ -75,7 +75,18 @@ public partial class Camera3D : Node3D
     public enum KeepAspectEnum : long { Height = 1 }
     public enum ProjectionType : long { Orthogonal = 1 }
 
-    public bool Current { get; set; }
+    bool _current;
+    // Made current, a camera takes over from the one that was current in its viewport.
+    public bool Current
+    {
+        get => _current;
+        set
+        {
+            if (value && GetViewport() is { } vp)
+                for (var c = vp.GetCamera3D(); c != null && c != this && c._current; c = vp.GetCamera3D()) c._current = false;
+            _current = value;
+        }
+    }
     public Environment Environment { get; set; }
     public float Far { get; set; } = 4000;
     public float Fov { get; set; } = 75;

@@ -5,6 +5,8 @@
  * the mask. A moving or queried shape is seen as core segments swollen by a radius and tested
  * against each shape's signed distance; a motion is walked in short steps and the first contact
  * found by halving. Character bodies move and slide, classing contacts as floor, wall or ceiling.
+ * A body's shapes in world space are kept until it or a node above it moves, or one of its shape
+ * nodes or their shapes changes.
  */
 using System;
 using System.Collections.Generic;
@@ -42,28 +44,30 @@ public partial class CollisionObject3D : Node3D
     }
 
     // The shapes in world space, reused while no transform that places them and no shape changed.
-    readonly List<Transform3D> _chain = new();
-    readonly List<(CollisionShape3D Node, Transform3D Local, Shape3D Shape, Vector3 Lo, Vector3 Hi)> _seen = new();
+    readonly List<(Node3D, uint)> _chain = new();
     readonly List<PhysicsSpace.Part> _parts = new();
+    internal bool ShapesSeen;
+    internal Vector3 Lo, Hi;
 
     internal List<PhysicsSpace.Part> Parts()
     {
         if (Fresh()) return _parts;
+        ShapesSeen = true;
+        (Lo, Hi) = (Vector3.One * float.MaxValue, Vector3.One * float.MinValue);
         _chain.Clear();
-        _seen.Clear();
         _parts.Clear();
-        for (var n = (Node3D)this; n != null; n = n.GetParentNode3D()) _chain.Add(n.Transform);
+        for (var n = (Node3D)this; n != null; n = n.GetParentNode3D()) _chain.Add((n, n.StubMoves));
         var xf = GlobalTransform;
         int index = 0;
         for (int i = 0; i < GetChildCount(); i++)
             if (GetChild(i) is CollisionShape3D cs)
             {
                 var shape = cs.Disabled ? null : cs.Shape;
-                _seen.Add((cs, cs.Transform, shape, shape?.Lo ?? default, shape?.Hi ?? default));
                 if (shape != null)
                 {
                     var (lo, hi) = PhysicsSpace.Box(xf * cs.Transform, shape.Lo, shape.Hi);
                     _parts.Add(new PhysicsSpace.Part { Body = this, Index = index, Shape = shape, Xf = xf * cs.Transform, Lo = lo, Hi = hi });
+                    (Lo, Hi) = (PhysicsSpace.Min(Lo, lo), PhysicsSpace.Max(Hi, hi));
                 }
                 index++;
             }
@@ -74,17 +78,8 @@ public partial class CollisionObject3D : Node3D
     {
         int k = 0;
         for (var n = (Node3D)this; n != null; n = n.GetParentNode3D(), k++)
-            if (k >= _chain.Count || _chain[k] != n.Transform) return false;
-        if (k != _chain.Count) return false;
-        k = 0;
-        for (int i = 0; i < GetChildCount(); i++)
-            if (GetChild(i) is CollisionShape3D cs)
-            {
-                if (k >= _seen.Count) return false;
-                var (node, local, shape, lo, hi) = _seen[k++];
-                if (node != cs || local != cs.Transform || shape != (cs.Disabled ? null : cs.Shape) || shape != null && (lo != shape.Lo || hi != shape.Hi)) return false;
-            }
-        return k == _seen.Count;
+            if (k >= _chain.Count || _chain[k] != (n, n.StubMoves)) return false;
+        return k == _chain.Count && ShapesSeen;
     }
 }
 
@@ -276,8 +271,18 @@ public partial class KinematicCollision3D : RefCounted
 
 public partial class CollisionShape3D : Node3D
 {
-    public Shape3D Shape { get; set; }
-    public bool Disabled { get; set; }
+    Shape3D _shape;
+    bool _disabled;
+    public Shape3D Shape
+    {
+        get => _shape;
+        set { _shape?.Owners.Remove(this); _shape = value; value?.Owners.Add(this); Changed(); }
+    }
+    public bool Disabled { get => _disabled; set { _disabled = value; Changed(); } }
+    internal void Changed() { if (GetParent() is CollisionObject3D b) b.ShapesSeen = false; }
+    internal override void StubMoved() { base.StubMoved(); Changed(); }
+    internal override void _StubEnterTree() { base._StubEnterTree(); Changed(); }
+    internal override void _StubExitTree() { Changed(); base._StubExitTree(); }
 }
 
 public partial class PhysicsRayQueryParameters3D : RefCounted
@@ -437,8 +442,12 @@ internal static class PhysicsSpace
         var list = new List<Part>();
         foreach (var b in world.Bodies)
             if ((b.CollisionLayer & mask) != 0 && !skip(b))
-                foreach (var p in b.Parts())
-                    if (Meet(lo, hi, p.Lo, p.Hi)) list.Add(p);
+            {
+                var parts = b.Parts();
+                if (Meet(lo, hi, b.Lo, b.Hi))
+                    foreach (var p in parts)
+                        if (Meet(lo, hi, p.Lo, p.Hi)) list.Add(p);
+            }
         return list;
     }
 

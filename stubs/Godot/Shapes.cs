@@ -2,7 +2,8 @@
  * Stand-in for the Godot engine: collision shapes. Each shape holds what the game sets and answers,
  * in its own local space, a signed distance (below zero inside), the outward normal and its bounds
  * for the plain physics in Physics.cs. A shape that moves or is used in a query is seen as a set of
- * core points or segments swollen by a radius.
+ * core points or segments swollen by a radius. A shape tells the shape nodes that hold it when its
+ * size changes.
  */
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,8 @@ namespace Godot;
 public partial class Shape3D : Resource
 {
     internal Shape3D() { }
+    internal readonly List<CollisionShape3D> Owners = new();
+    internal void Changed() { foreach (var o in Owners) o.Changed(); }
     internal virtual bool Convex => true;
     internal virtual float Dist(Vector3 p) => 1e9f;
     internal virtual Vector3 Lo => Vector3.Zero;
@@ -35,23 +38,24 @@ public partial class Shape3D : Resource
         return o.Length() + MathF.Min(MathF.Max(qx, MathF.Max(qy, qz)), 0);
     }
 
-    // Points spread over a box no more than half a metre apart.
+    // Lines along X through a box, no more than half a metre apart, so that a face meeting a
+    // convex shape finds its nearest point on the face.
     internal static void BoxGrid(List<(Vector3, Vector3)> segs, Vector3 c, Vector3 half)
     {
-        int nx = 1 + (int)MathF.Ceiling(half.X * 4), ny = 1 + (int)MathF.Ceiling(half.Y * 4), nz = 1 + (int)MathF.Ceiling(half.Z * 4);
-        for (int i = 0; i <= nx; i++)
-            for (int j = 0; j <= ny; j++)
-                for (int k = 0; k <= nz; k++)
-                {
-                    var p = c + new Vector3(half.X * (2f * i / nx - 1), half.Y * (2f * j / ny - 1), half.Z * (2f * k / nz - 1));
-                    segs.Add((p, p));
-                }
+        int ny = 1 + (int)MathF.Ceiling(half.Y * 4), nz = 1 + (int)MathF.Ceiling(half.Z * 4);
+        for (int j = 0; j <= ny; j++)
+            for (int k = 0; k <= nz; k++)
+            {
+                var p = c + new Vector3(0, half.Y * (2f * j / ny - 1), half.Z * (2f * k / nz - 1));
+                segs.Add((p - new Vector3(half.X, 0, 0), p + new Vector3(half.X, 0, 0)));
+            }
     }
 }
 
 public partial class BoxShape3D : Shape3D
 {
-    public Vector3 Size { get; set; } = Vector3.One;
+    Vector3 _size = Vector3.One;
+    public Vector3 Size { get => _size; set { _size = value; Changed(); } }
     internal override float Dist(Vector3 p) => BoxDist(p, Size * 0.5f);
     internal override Vector3 Lo => Size * -0.5f;
     internal override Vector3 Hi => Size * 0.5f;
@@ -60,7 +64,8 @@ public partial class BoxShape3D : Shape3D
 
 public partial class SphereShape3D : Shape3D
 {
-    public float Radius { get; set; } = 0.5f;
+    float _radius = 0.5f;
+    public float Radius { get => _radius; set { _radius = value; Changed(); } }
     internal override float Dist(Vector3 p) => p.Length() - Radius;
     internal override Vector3 Lo => Vector3.One * -Radius;
     internal override Vector3 Hi => Vector3.One * Radius;
@@ -69,8 +74,9 @@ public partial class SphereShape3D : Shape3D
 
 public partial class CapsuleShape3D : Shape3D
 {
-    public float Radius { get; set; } = 0.5f;
-    public float Height { get; set; } = 2f;
+    float _radius = 0.5f, _height = 2f;
+    public float Radius { get => _radius; set { _radius = value; Changed(); } }
+    public float Height { get => _height; set { _height = value; Changed(); } }
     float Seg => MathF.Max(Height * 0.5f - Radius, 0f);
     internal override float Dist(Vector3 p) => (p - new Vector3(0, Math.Clamp(p.Y, -Seg, Seg), 0)).Length() - Radius;
     internal override Vector3 Lo => new(-Radius, -Seg - Radius, -Radius);
@@ -80,8 +86,9 @@ public partial class CapsuleShape3D : Shape3D
 
 public partial class CylinderShape3D : Shape3D
 {
-    public float Height { get; set; } = 2f;
-    public float Radius { get; set; } = 0.5f;
+    float _radius = 0.5f, _height = 2f;
+    public float Height { get => _height; set { _height = value; Changed(); } }
+    public float Radius { get => _radius; set { _radius = value; Changed(); } }
 
     internal override float Dist(Vector3 p)
     {
@@ -104,17 +111,19 @@ public partial class CylinderShape3D : Shape3D
 // A convex polygon is taken as the box around its points.
 public partial class ConvexPolygonShape3D : Shape3D
 {
-    public Vector3[] Points { get; set; } = Array.Empty<Vector3>();
-    internal override Vector3 Lo => Bound(MathF.Min);
-    internal override Vector3 Hi => Bound(MathF.Max);
+    Vector3[] _points = Array.Empty<Vector3>();
+    Vector3 _lo, _hi;
+    public Vector3[] Points { get => _points; set { _points = value; _lo = Bound(MathF.Min); _hi = Bound(MathF.Max); Changed(); } }
+    internal override Vector3 Lo => _lo;
+    internal override Vector3 Hi => _hi;
     internal override float Dist(Vector3 p) => BoxDist(p - (Lo + Hi) * 0.5f, (Hi - Lo) * 0.5f);
     internal override float Core(List<(Vector3, Vector3)> segs) { BoxGrid(segs, (Lo + Hi) * 0.5f, (Hi - Lo) * 0.5f); return 0f; }
 
     Vector3 Bound(Func<float, float, float> f)
     {
-        if (Points.Length == 0) return Vector3.Zero;
-        var b = Points[0];
-        foreach (var p in Points) b = new Vector3(f(b.X, p.X), f(b.Y, p.Y), f(b.Z, p.Z));
+        if (_points.Length == 0) return Vector3.Zero;
+        var b = _points[0];
+        foreach (var p in _points) b = new Vector3(f(b.X, p.X), f(b.Y, p.Y), f(b.Z, p.Z));
         return b;
     }
 }
@@ -123,15 +132,16 @@ public partial class ConvexPolygonShape3D : Shape3D
 // everything below the surface (to 50 m under its lowest point) counts as inside.
 public partial class HeightMapShape3D : Shape3D
 {
-    public int MapWidth { get; set; } = 2;
-    public int MapDepth { get; set; } = 2;
+    int _width = 2, _depth = 2;
+    public int MapWidth { get => _width; set { _width = value; Changed(); } }
+    public int MapDepth { get => _depth; set { _depth = value; Changed(); } }
     float[] _data = new float[4];
     float _min, _max;
 
     public float[] MapData
     {
         get => _data;
-        set { _data = value; _min = value.Length > 0 ? value.Min() : 0; _max = value.Length > 0 ? value.Max() : 0; }
+        set { _data = value; _min = value.Length > 0 ? value.Min() : 0; _max = value.Length > 0 ? value.Max() : 0; Changed(); }
     }
 
     internal override bool Convex => false;

@@ -24,7 +24,7 @@ public class SkyTests
         OS.StubArgs = new[] { "--headless", "--", "--singleplayer", name, "--time", "6" };
         var tree = Harness.Tree();
         tree.ChangeSceneToFile("res://scenes/Boot.tscn");
-        Assert.True(Harness.Until(() => World.I is { Ready: true }, 20, tree));
+        Assert.True(Harness.Until(() => World.I is { Ready: true } w && w.GetTree() == tree, 20, tree));
         OS.StubArgs = System.Array.Empty<string>();
         var sky = World.I.Sky;
         float start = sky.TimeOfDay;

@@ -177,7 +177,7 @@ public class WorldTests
         Assert.Equal((Game.ProtocolVersion, "C"), (hello.I32(), hello.Str()));
         var at = new Vector3(10, 20, 10);
         server.Send(peer, Welcome, b => { b.I64(7); b.I32(1024); b.Str("Raw"); b.V3(at); b.F(12); b.B(0); b.Bool(false); });
-        Assert.True(Wait(() => World.I is { Ready: true }, tree, server.Tree));
+        Assert.True(Wait(() => World.I is { Ready: true } w && w.GetTree() == tree, tree, server.Tree));
         var w = World.I;
         Assert.Same(w.Local, w.Players[Net.I.LocalId]);
         Assert.Equal(1024, w.MapSize);
