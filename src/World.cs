@@ -213,7 +213,6 @@ public partial class World : Node3D
         _leaving = true;
         Game.LeaveReason = reason;
         Net.I?.Shutdown();
-        Input.MouseMode = Input.MouseModeEnum.Visible;
         Scenes.Go(Boot.MenuScene);
     }
 
