@@ -99,10 +99,12 @@ public partial class World
     /// <summary>A chest closes when its user walks away from it or it is gone.</summary>
     void CheckChests()
     {
-        foreach (var (peer, id) in new List<KeyValuePair<long, long>>(_openChest))
+        List<long> far = null;
+        foreach (var (peer, id) in _openChest)
             if (!Pieces.ById.TryGetValue(id, out var pc) || !Players.TryGetValue(peer, out var p)
                 || p.State.Pos.DistanceTo(pc.Pos) > Reach)
-                CloseChestOf(peer);
+                (far ??= new()).Add(peer);
+        if (far != null) foreach (var peer in far) CloseChestOf(peer);
     }
 
     public void RequestInteract(int kind, long id)

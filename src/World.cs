@@ -150,8 +150,10 @@ public partial class World : Node3D
         if (!Ready || !Game.RunsServerLogic) return;
         foreach (var p in Players.Values)
             if (p.Role == PlayerRole.ServerSim) p.ServerTick();
-        foreach (var p in new List<Player>(Players.Values))
-            if (p.State.Health <= 0) Respawn(p);
+        List<Player> dead = null;
+        foreach (var p in Players.Values)
+            if (p.State.Health <= 0) (dead ??= new()).Add(p);
+        if (dead != null) foreach (var p in dead) Respawn(p);
         GrowNodes((float)delta);
         ServerSend();
     }
