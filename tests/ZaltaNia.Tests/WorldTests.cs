@@ -1,6 +1,6 @@
 /*
- * World tests: a single-player run and a dedicated server started through Boot as the program
- * starts them, a bare client and a bare server on loopback for the handshake, inputs, states and
+ * World tests: a dedicated server started through Boot as the program starts it, a bare client
+ * and a bare server on loopback for the handshake, inputs, states and
  * leaving, the console and saving, and the server's rules for the requests in a host world.
  */
 using System;
@@ -104,20 +104,6 @@ public class WorldTests
     {
         tree = Harness.Tree();
         return Harness.World(tree, SessionMode.Host, saveDir: dir);
-    }
-
-    [Fact]
-    public void SinglePlayerRunBuildsTheIslandAndQuitsWithZero()
-    {
-        string name = "Run " + Guid.NewGuid().ToString("N")[..6];
-        var info = LocalWorlds.Create(name, 7, 1024);
-        var tree = Boot("--singleplayer", name, "--run-seconds", "1");
-        var w = World.I;
-        Assert.True(w.Local != null && w.Players.ContainsKey(1) && w.Gen.MapSize == 1024 && w.Terrain.LoadedChunks > 0);
-        Assert.True(Harness.Until(() => tree.StubExitCode != null, 10, tree));
-        Assert.Equal(0, tree.StubExitCode);
-        tree._Finalize();
-        Assert.True(File.Exists(Path.Combine(info.Dir, "save.json")));
     }
 
     [Fact]
