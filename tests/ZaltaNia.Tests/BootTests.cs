@@ -7,13 +7,11 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using Godot;
 using Xunit;
 
@@ -58,12 +56,6 @@ public class BootTests
         tree.Root.AddChild(menu);
         Harness.Frames(tree, 1);
         return menu;
-    }
-
-    static int FreePort()
-    {
-        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
     }
 
     static string Temp() => Directory.CreateTempSubdirectory("zaltania-boot").FullName;
@@ -176,7 +168,7 @@ public class BootTests
     [Fact]
     public void JoinOfficialServerTakesTheAddressFromTheEnvironment()
     {
-        string address = "127.0.0.1:" + FreePort();
+        string address = "127.0.0.1:" + Harness.FreePort();
         System.Environment.SetEnvironmentVariable("ZALTANIA_OFFICIAL_SERVER", address);
         try
         {
@@ -229,56 +221,15 @@ public class BootTests
 
     // ---- through the host program ----
 
-    static readonly string Repo = FindRepo();
-
-    static string FindRepo()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "project.godot"))) d = d.Parent;
-        return d.FullName;
-    }
-
-    /// <summary>The host program running the game with these user arguments, its output collected.</summary>
-    sealed class HostRun
-    {
-        readonly Process _p;
-        readonly StringBuilder _out = new(), _err = new();
-        public string Out { get { lock (_out) return _out.ToString(); } }
-        public string Err { get { lock (_err) return _err.ToString(); } }
-        public StreamWriter In => _p.StandardInput;
-
-        public HostRun(bool headless, string env, params string[] args)
-        {
-            var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-            if (headless) psi.ArgumentList.Add("--headless");
-            foreach (var a in new[] { "--path", Repo, "--" }.Concat(args)) psi.ArgumentList.Add(a);
-            psi.Environment["XDG_DATA_HOME"] = Temp();
-            if (env != null) psi.Environment[env.Split('=')[0]] = env.Split('=')[1];
-            _p = Process.Start(psi);
-            _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _p.ErrorDataReceived += (_, e) => { lock (_err) _err.AppendLine(e.Data); };
-            _p.BeginOutputReadLine();
-            _p.BeginErrorReadLine();
-        }
-
-        public int Exit(int seconds = 20)
-        {
-            if (!_p.WaitForExit(seconds * 1000)) _p.Kill(true);
-            _p.WaitForExit();
-            return _p.ExitCode;
-        }
-    }
-
     [Fact]
     public void HostExitsWithOneOnABusyPortTwoOnABadAddressAndThreeWhenNobodyAnswers()
     {
         using var busy = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int port = ((IPEndPoint)busy.Client.LocalEndPoint).Port;
         string cfg = Path.Combine(Temp(), "server.cfg");
-        var server = new HostRun(true, null, "--server", "--config", cfg, "--port", port.ToString());
-        var bad = new HostRun(true, null, "--connect", "somewhere:port");
-        var none = new HostRun(true, null, "--connect", "127.0.0.1:" + FreePort());
+        var server = new Harness.HostRun(null, true, ["--server", "--config", cfg, "--port", port.ToString()]);
+        var bad = new Harness.HostRun(null, true, ["--connect", "somewhere:port"]);
+        var none = new Harness.HostRun(null, true, ["--connect", "127.0.0.1:" + Harness.FreePort()]);
 
         Assert.Equal(1, server.Exit());
         Assert.Contains($"server.cfg not found at {cfg}; writing defaults.", server.Out);
@@ -294,7 +245,7 @@ public class BootTests
     public void ScreenshotCourseWritesItsPngsAndQuits()
     {
         string dir = Path.Combine(Temp(), "shots");
-        var run = new HostRun(false, "ZALTANIA_SHOT_TIMES=0.3,1.2", "--screenshot", dir);
+        var run = new Harness.HostRun(null, false, ["--screenshot", dir], ("ZALTANIA_SHOT_TIMES", "0.3,1.2"));
         Assert.Equal(0, run.Exit());
         Assert.Equal(new[] { "shot_1_0s.png", "shot_2_1s.png" }, Directory.GetFiles(dir).Select(Path.GetFileName).Order());
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(dir, "shot_1_0s.png"))[..4]);
@@ -306,8 +257,8 @@ public class BootTests
     {
         string dir = Temp(), cfg = Path.Combine(dir, "server.cfg");
         File.WriteAllText(cfg, "[server]\nport=1\nseed=5\nmap_size=256\noperator_code=\"secret1\"\neveryone_operator=false\n");
-        int port = FreePort();
-        var server = new HostRun(true, null, "--server", "--config", cfg, "--port", port.ToString(), "--seed", "77");
+        int port = Harness.FreePort();
+        var server = new Harness.HostRun(null, true, ["--server", "--config", cfg, "--port", port.ToString(), "--seed", "77"]);
         var tree = Harness.Tree();
         string name = ClientSettings.PlayerName;
         try

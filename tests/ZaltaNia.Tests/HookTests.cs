@@ -6,13 +6,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using Godot;
 using Xunit;
 
@@ -143,58 +138,6 @@ public class HookTests
 
     // ---- through the host program ----
 
-    static string Repo
-    {
-        get
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "project.godot"))) d = d.Parent;
-            return d.FullName;
-        }
-    }
-
-    /// <summary>The host program running the game, its output collected; killed when done with.</summary>
-    sealed class Run : IDisposable
-    {
-        readonly Process _p;
-        readonly StringBuilder _out = new();
-        public string Out { get { lock (_out) return _out.ToString(); } }
-
-        public Run(string user, bool headless, string env, params string[] args)
-        {
-            var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-            if (headless) psi.ArgumentList.Add("--headless");
-            foreach (var a in new[] { "--path", Repo, "--" }.Concat(args)) psi.ArgumentList.Add(a);
-            psi.Environment["XDG_DATA_HOME"] = user;
-            foreach (var kv in env.Split(' ')) psi.Environment["ZALTANIA_" + kv.Split('=')[0]] = kv.Split('=')[1];
-            _p = Process.Start(psi);
-            DataReceivedEventHandler add = (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-            _p.OutputDataReceived += add;
-            _p.ErrorDataReceived += add;
-            _p.BeginOutputReadLine();
-            _p.BeginErrorReadLine();
-        }
-
-        /// <summary>Waits (at most the given seconds) until every text has been printed.</summary>
-        public bool Shows(int seconds, params string[] texts)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!texts.All(Out.Contains))
-            {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(100);
-            }
-            return true;
-        }
-
-        public void Dispose()
-        {
-            if (!_p.HasExited) _p.Kill(true);
-            _p.WaitForExit();
-        }
-    }
-
     /// <summary>A fresh user folder holding a local world of 1024 m named "hooks".</summary>
     static string UserWithSmallWorld()
     {
@@ -208,10 +151,11 @@ public class HookTests
     [Fact]
     public void BearAndSnakeTestsCountTheShotsToKillEachGun()
     {
-        using var run = new Run(UserWithSmallWorld(), true, "BEAR_TEST=1 SNAKE_TEST=1", "--singleplayer", "hooks", "--run-seconds", "20");
+        using var run = new Harness.HostRun(UserWithSmallWorld(), true, ["--singleplayer", "hooks", "--run-seconds", "20"],
+            ("ZALTANIA_BEAR_TEST", "1"), ("ZALTANIA_SNAKE_TEST", "1"));
         var last = GunDef.All[^1].Name;
         Assert.True(run.Shows(20, $"BEAR shots to kill with the {last}", $"SNAKE shots to kill with the {last}",
-            "lies coiled 7.5 m in front of you"), run.Out);
+            "lies coiled 7.5 m in front of you"), run.Out + run.Err);
         foreach (var g in GunDef.All)
             Assert.Matches($"BEAR shots to kill with the {g.Name} \\({g.Damage}\\):  body [1-9][0-9]?  head [1-9]", run.Out);
     }
@@ -219,9 +163,9 @@ public class HookTests
     [Fact]
     public void BowTestLoosesAnArrowAtTheRange()
     {
-        using var run = new Run(UserWithSmallWorld(), false, "BOW_TEST=0.5", "--singleplayer", "hooks", "--run-seconds", "30");
+        using var run = new Harness.HostRun(UserWithSmallWorld(), false, ["--singleplayer", "hooks", "--run-seconds", "30"], ("ZALTANIA_BOW_TEST", "0.5"));
         // Every arrow ends in a line of its flight: a hit or where it landed.
-        Assert.True(run.Shows(30, "ARROW loosed speed=", " flight="), run.Out);
+        Assert.True(run.Shows(30, "ARROW loosed speed=", " flight="), run.Out + run.Err);
     }
 
     [Fact]
@@ -232,15 +176,16 @@ public class HookTests
         var dir = Directory.CreateTempSubdirectory("hook-server").FullName;
         var cfg = Path.Combine(dir, "server.cfg");
         File.WriteAllText(cfg, $"[server]\nseed={seed}\nmap_size=1024\nsave_dir=\"{dir}\"\n");
-        int port;
-        using (var probe = new UdpClient(0)) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        int port = Harness.FreePort();
         var at = "127.0.0.1:" + port;
-        using var server = new Run(dir, true, "VOICE_TEST=tone", "--server", "--config", cfg, "--port", port.ToString(), "--run-seconds", "60");
-        Assert.True(server.Shows(20, "starting dedicated server"), server.Out);
-        using var a = new Run(dir, true, "VOICE_TEST=tone", "--connect", at, "--name", "Ann", "--run-seconds", "60");
-        using var b = new Run(dir, false, "VOICE_TEST=tone GUN_TEST=0,1,1,pvp PVP_LOG=1 VM_LOG=1", "--connect", at, "--name", "Bob", "--run-seconds", "60");
-        Assert.True(b.Shows(40, "GUNTEST shot Wren kind", "PVP my hit landed", "VM aim", "LOOKS got"), b.Out);
-        Assert.True(a.Shows(10, "VOICE sent 50 packets", "LOOKS got", "VOICE heard"), a.Out);
-        Assert.True(server.Shows(5, "VOICE server relayed 50 packets"), server.Out);
+        var tone = ("ZALTANIA_VOICE_TEST", "tone");
+        using var server = new Harness.HostRun(dir, true, ["--server", "--config", cfg, "--port", port.ToString(), "--run-seconds", "60"], tone);
+        Assert.True(server.Shows(20, "starting dedicated server"), server.Out + server.Err);
+        using var a = new Harness.HostRun(dir, true, ["--connect", at, "--name", "Ann", "--run-seconds", "60"], tone);
+        using var b = new Harness.HostRun(dir, false, ["--connect", at, "--name", "Bob", "--run-seconds", "60"], tone,
+            ("ZALTANIA_GUN_TEST", "0,1,1,pvp"), ("ZALTANIA_PVP_LOG", "1"), ("ZALTANIA_VM_LOG", "1"));
+        Assert.True(b.Shows(40, "GUNTEST shot Wren kind", "PVP my hit landed", "VM aim", "LOOKS got"), b.Out + b.Err);
+        Assert.True(a.Shows(10, "VOICE sent 50 packets", "LOOKS got", "VOICE heard"), a.Out + a.Err);
+        Assert.True(server.Shows(5, "VOICE server relayed 50 packets"), server.Out + server.Err);
     }
 }

@@ -6,12 +6,8 @@
  * roll, drift and walk drivers and a client's reconcile log with dropped input sends.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Godot;
 using Xunit;
 
@@ -167,37 +163,6 @@ public class HookTests2
         }
     }
 
-    static string Repo
-    {
-        get
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "project.godot"))) d = d.Parent;
-            return d.FullName;
-        }
-    }
-
-    /// <summary>The host program with these variables and user arguments; its output once it ends.</summary>
-    static Process Host(string data, bool headless, string vars, params string[] args)
-    {
-        var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-        if (headless) psi.ArgumentList.Add("--headless");
-        foreach (var a in new[] { "--path", Repo, "--" }.Concat(args)) psi.ArgumentList.Add(a);
-        psi.Environment["XDG_DATA_HOME"] = data;
-        foreach (var v in vars.Split(' ')) psi.Environment[v.Split('=')[0]] = v.Split('=')[1];
-        return Process.Start(psi);
-    }
-
-    static string Output(Process p, int seconds)
-    {
-        var err = p.StandardError.ReadToEndAsync();
-        var text = p.StandardOutput.ReadToEndAsync();
-        if (!p.WaitForExit(seconds * 1000)) p.Kill(true);
-        p.WaitForExit();
-        return text.Result + err.Result;
-    }
-
     [Fact]
     public void RollDriftAndWalkDriveThePlayerAndAClientLogsItsReconciles()
     {
@@ -206,21 +171,21 @@ public class HookTests2
         var dir = Path.Combine(data, "godot", "app_userdata", "ZaltaNia", "worlds", "small");
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "world.cfg"), "[world]\nname=\"Small\"\nseed=7\nmap_size=1024\n");
-        var solo = Host(data, false, "ZALTANIA_ROLL=1 ZALTANIA_DRIFT=1 ZALTANIA_WALK=1 ZALTANIA_JUMP=1 ZALTANIA_HOTBAR=2", "--singleplayer", "Small", "--run-seconds", "18");
+        using var solo = new Harness.HostRun(data, false, ["--singleplayer", "Small", "--run-seconds", "18"],
+            ("ZALTANIA_ROLL", "1"), ("ZALTANIA_DRIFT", "1"), ("ZALTANIA_WALK", "1"), ("ZALTANIA_JUMP", "1"), ("ZALTANIA_HOTBAR", "2"));
 
-        int port;
-        using (var probe = new UdpClient(0)) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        int port = Harness.FreePort();
         var cfg = Path.Combine(Directory.CreateTempSubdirectory("zaltania-srv").FullName, "server.cfg");
         File.WriteAllText(cfg, "[server]\nmap_size=1000\n");
-        var server = Host(Directory.CreateTempSubdirectory("zaltania-srv").FullName, true, "ZALTANIA_NO_BEARS=1", "--server", "--port", port.ToString(), "--config", cfg, "--run-seconds", "25");
-        var client = Host(Directory.CreateTempSubdirectory("zaltania-cli").FullName, true,
-            "ZALTANIA_ROLL=1 ZALTANIA_NET_JITTER=40 ZALTANIA_RECON_LOG=1 ZALTANIA_RECON_ALL=1", "--connect", "127.0.0.1:" + port, "--run-seconds", "8");
-        var remote = Output(client, 40);
-        server.Kill(true);
-        Output(server, 5);
-        Has(remote, "RECON #1 tick", "ROLL start tick=", "ROLL end dist=");
+        using var server = new Harness.HostRun(null, true, ["--server", "--port", port.ToString(), "--config", cfg, "--run-seconds", "25"], ("ZALTANIA_NO_BEARS", "1"));
+        using var client = new Harness.HostRun(null, true, ["--connect", "127.0.0.1:" + port, "--run-seconds", "8"],
+            ("ZALTANIA_ROLL", "1"), ("ZALTANIA_NET_JITTER", "40"), ("ZALTANIA_RECON_LOG", "1"), ("ZALTANIA_RECON_ALL", "1"));
+        client.Exit(40);
+        server.Exit(0);
+        Has(client.Out + client.Err, "RECON #1 tick", "ROLL start tick=", "ROLL end dist=");
 
-        var local = Output(solo, 60);
+        solo.Exit(60);
+        var local = solo.Out + solo.Err;
         Has(local, "ROLL start tick=", "ROLL end dist=", "DRIFT tick");
         // the walk moves the player on from the first drift line to the last
         var at = local.Split('\n').Where(l => l.Contains("DRIFT tick")).Select(l => l[(l.IndexOf(" at ") + 4)..l.IndexOf(" ground")]).ToList();

@@ -39,8 +39,7 @@ public class NetTests
     [Fact]
     public void ClientJoinsHostAndPacketsCrossBothWays()
     {
-        int port;
-        using (var probe = new UdpClient(0)) port = BoundPort(probe);
+        int port = Harness.FreePort();
         var (st, server) = Start();
         var (ct, client) = Start();
         long joined = 0, from = 0;

@@ -11,9 +11,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Godot;
 using Xunit;
 
@@ -429,22 +426,11 @@ public class PlayNetTests : Play
     [Fact]
     public void AClientWalksDropsPicksUpChatsAndTakesOperatorByCodeThroughADedicatedServer()
     {
-        string root = AppContext.BaseDirectory, tfm = new DirectoryInfo(root).Name, config = new DirectoryInfo(root).Parent.Name;
-        while (!File.Exists(Path.Combine(root, "project.godot"))) root = Path.GetDirectoryName(root);
-        int port;
-        using (var probe = new UdpClient(0)) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        int port = Harness.FreePort();
         var dir = Directory.CreateTempSubdirectory("zaltania-server").FullName;
         var cfg = Path.Combine(dir, "server.cfg");
         File.WriteAllText(cfg, $"[server]\nport={port}\nseed=7\nmap_size=512\noperator_code=\"sesame42\"\neveryone_operator=false\n");
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
-        foreach (var a in new[] { Path.Combine(root, "stubs", "Host", "bin", config, tfm, "Host.dll"), "--headless", "--path", root, "--", "--server", "--config", cfg })
-            psi.ArgumentList.Add(a);
-        psi.Environment["XDG_DATA_HOME"] = dir;
-        var said = new StringBuilder();
-        using var server = Process.Start(psi);
-        server.OutputDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); };
-        server.BeginOutputReadLine();
-        string Said() { lock (said) return said.ToString(); }
+        using var server = new Harness.HostRun(dir, true, ["--server", "--config", cfg]);
         try
         {
             Harness.Tree();
@@ -453,7 +439,7 @@ public class PlayNetTests : Play
             Godot.Bridge.ScriptManagerBridge.LookupScriptsInAssembly(typeof(World).Assembly);
             Game.Args = new LaunchArgs();
             var clock = Stopwatch.StartNew();
-            while (!Said().Contains("starting dedicated server") && clock.Elapsed.TotalSeconds < 20) System.Threading.Thread.Sleep(50);
+            server.Shows(20, "starting dedicated server");
             string failed = null;
             Net.I.ConnectAndEnterWorld("127.0.0.1", port, r => failed = r);
             // Connecting counts frames of time: they pass at the real pace.
@@ -462,7 +448,7 @@ public class PlayNetTests : Play
                 Frames(1);
                 System.Threading.Thread.Sleep(16);
             }
-            Assert.True(Harness.Until(() => Tree.CurrentScene is World { Local: not null } || failed != null, 60, Tree), Said());
+            Assert.True(Harness.Until(() => Tree.CurrentScene is World { Local: not null } || failed != null, 60, Tree), server.Out);
             Assert.Null(failed);
             Frames(30);
 
@@ -495,15 +481,13 @@ public class PlayNetTests : Play
             Tap(Godot.Key.T);
             Type("/weather stop");
             Assert.True(Harness.Until(() => W.WeatherFrozen, 5, Tree));
-            Assert.True(Harness.Until(() => Said().Contains("): hi all") && Said().Contains("): /op 123456"), 5, Tree), Said());
+            Assert.True(Harness.Until(() => server.Out.Contains("): hi all") && server.Out.Contains("): /op 123456"), 5, Tree), server.Out);
         }
         finally
         {
             Net.I?.Shutdown();
             Tree?._Finalize();
             OS.Headless = true;
-            server.Kill();
-            server.WaitForExit();
         }
     }
 }

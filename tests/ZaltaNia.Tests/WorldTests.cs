@@ -8,8 +8,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Godot;
 using Xunit;
@@ -73,12 +71,6 @@ public class WorldTests
         public override string ReadLine() => Lines.Take();
     }
 
-    static int FreePort()
-    {
-        using var probe = new UdpClient(0);
-        return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-    }
-
     /// <summary>Starts the program's Boot scene with these game arguments, as the host does.</summary>
     static SceneTree Boot(params string[] args)
     {
@@ -109,7 +101,7 @@ public class WorldTests
     [Fact]
     public void ServerRefusesAnotherProtocolAndPlaysAJoinedClient()
     {
-        int port = FreePort();
+        int port = Harness.FreePort();
         var old = new Raw(port, false);
         var a = new Raw(port, false);
         using var log = new Harness.Log();
@@ -150,7 +142,7 @@ public class WorldTests
     [Fact]
     public void ClientBuildsTheServersIslandAndIsReconciled()
     {
-        int port = FreePort();
+        int port = Harness.FreePort();
         var server = new Raw(port, true);
         var tree = Harness.Tree();
         Game.Mode = SessionMode.Client;
@@ -184,7 +176,7 @@ public class WorldTests
     [Fact]
     public void DedicatedServerAnswersItsConsoleAndSavesAndLoadsItsPlayers()
     {
-        int port = FreePort();
+        int port = Harness.FreePort();
         string dir = Directory.CreateTempSubdirectory().FullName, cfg = ServerCfg(port, dir);
         var a = new Raw(port, false);
         using var log = new Harness.Log();
@@ -210,7 +202,7 @@ public class WorldTests
         Assert.True(Wait(() => log.ToString().Split("Saved").Length > saves, tree));
         Assert.Contains("pid-A", File.ReadAllText(Path.Combine(dir, "saves", "save.json")));
         tree._Finalize();
-        Boot("--server", "--port", FreePort().ToString(), "--config", cfg)._Finalize();
+        Boot("--server", "--port", Harness.FreePort().ToString(), "--config", cfg)._Finalize();
         Assert.Contains("0 items, 1 players", log.ToString());
     }
 
