@@ -95,7 +95,7 @@ public partial class MainMenu : Control
         var open = Environment.GetEnvironmentVariable("ZALTANIA_OPEN");
         if (open == "settings")
             Callable.From(ShowSettings).CallDeferred();
-        else if (open == "character" || (open == null && !ClientSettings.CharacterMade && Game.LeaveReason.Length == 0 && !_offeredCreator))
+        else if (open == "character" || (open == null && !ClientSettings.CharacterMade && _status.Text.Length == 0 && !_offeredCreator))
         {
             _offeredCreator = true;
             Callable.From(ShowCharacter).CallDeferred(); //invited, once, at the first start

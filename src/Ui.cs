@@ -62,7 +62,7 @@ public static class Ui
 
     public static Button Btn(string text, Action onPressed, int fontSize, float minW, float minH)
     {
-        var b = new Button { Text = text, CustomMinimumSize = new Vector2(minW, minH), FocusMode = Control.FocusModeEnum.None };
+        var b = new Button { Text = text, CustomMinimumSize = new Vector2(minW, minH) };
         b.AddThemeFontSizeOverride("font_size", fontSize);
         b.Pressed += onPressed;
         return b;

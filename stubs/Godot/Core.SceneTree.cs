@@ -1,12 +1,14 @@
 /*
  * Stand-in for the Godot engine: the scene tree and its main loop, viewports and windows. Each physics tick
  * emits PhysicsFrame then runs _PhysicsProcess in tree order; each process frame polls the network, emits
- * ProcessFrame, runs _Process, advances timers; both end by running deferred calls, then queued frees, then
- * a pending scene change. A scene path res://scenes/NAME.tscn stands for the registered script class NAME.
+ * ProcessFrame, runs _Process, advances timers; both end by running deferred calls (with the continuations
+ * posted to the main thread's synchronization context), then queued frees, then a pending scene change.
+ * A scene path res://scenes/NAME.tscn stands for the registered script class NAME.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Godot.Collections;
 
 namespace Godot
@@ -32,6 +34,7 @@ namespace Godot
         public override void _Initialize()
         {
             Current = this;
+            SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
             Root = new Window { Name = "root", World3D = new World3D() };
             _mp = new SceneMultiplayer();
             Root.Enter(this);
@@ -107,6 +110,14 @@ namespace Godot
             CurrentScene = next;
             Root.AddChild(next);
             EndOfFrame();
+        }
+
+        /// <summary>The main thread's context, as the engine installs one: a continuation posted from any
+        /// thread (an await's) runs on the main thread with the frame's deferred calls.</summary>
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => GodotObject.Deferred.Enqueue(() => d(state));
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         public Error ChangeSceneToFile(string path)

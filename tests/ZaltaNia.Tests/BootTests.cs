@@ -66,10 +66,17 @@ public class BootTests
         string was = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
         System.Environment.SetEnvironmentVariable("ZALTANIA_OPEN", null);
-        typeof(MainMenu).GetField("_offeredCreator", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        var offered = typeof(MainMenu).GetField("_offeredCreator", BindingFlags.NonPublic | BindingFlags.Static);
+        offered.SetValue(null, false);
         ClientSettings.CharacterMade = false;
         try
         {
+            // A forced return shows its reason and does not open the creator.
+            Game.LeaveReason = "The server closed.";
+            var back = Menu();
+            Assert.Contains(All<Label>(back), l => l.Text == "The server closed.");
+            Assert.DoesNotContain(All<Label>(back), l => l.Text == "Character");
+
             var tree = Boot();
             Harness.Frames(tree, 2);
             Assert.IsType<Splash>(tree.CurrentScene);
@@ -194,16 +201,22 @@ public class BootTests
         Harness.Tree().Root.AddChild(page);
         var row = All<HBoxContainer>(page).First(r => All<Label>(r).Any(l => l.Text == "Map"));
         var b = All<Button>(row).Single();
-        b.GrabFocus();
-        Press(b);
+        // No layout engine: the button is put where nothing else lies, and clicked there.
+        b.Position = new Vector2(0, 600);
+        void Click() { foreach (bool down in new[] { true, false }) Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = new Vector2(20, 610) }); }
+        void Tap(Key k) { foreach (bool down in new[] { true, false }) Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = k, Keycode = k, Pressed = down }); }
+        Click();
         Assert.Equal("Press a key…", b.Text);
         try
         {
-            Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = drop, Keycode = drop, Pressed = true });
-            Input.ParseInputEvent(new InputEventKey { PhysicalKeycode = drop, Keycode = drop, Pressed = false });
+            Tap(drop);
             Assert.Equal((drop, map), (InputSetup.KeyOf("map"), InputSetup.KeyOf(InputSetup.Drop)));
             Assert.Equal(InputSetup.KeyName(drop), b.Text);
             Assert.Equal((int)drop, ClientSettings.Keys["map"]);
+            // Esc disarms and keeps the key.
+            Click();
+            Tap(Key.Escape);
+            Assert.Equal((InputSetup.KeyName(drop), drop), (b.Text, InputSetup.KeyOf("map")));
         }
         finally
         {

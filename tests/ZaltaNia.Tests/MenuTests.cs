@@ -2,7 +2,8 @@
  * The start route and the menu screens, driven through the game's own code on a scene tree of the
  * stand-in engine: the splash goes on to the menu, single player refuses Load In without a world
  * and creates one from its fields, multiplayer rejects a bad address, settings and the crosshair
- * page save and read back, and the update box reads the update-server stand-in's manifest.
+ * page save and read back, and the update box reads the update-server stand-in's manifest, or shows
+ * from the main loop that it cannot reach it.
  */
 using System;
 using System.Collections.Generic;
@@ -155,6 +156,14 @@ public class MenuTests
             File.WriteAllText(manifest, "{\"version\":\"0.10.0\",\"build\":0,\"size\":48000000}");
             Press(box, "Check for updates");
             Assert.True(WaitFor(tree, box, "You are on the newest build."));
+
+            // Nobody answers: the failure is shown from the main loop, as in Godot, and the button comes back.
+            Environment.SetEnvironmentVariable("ZALTANIA_UPDATE_URL", $"http://127.0.0.1:{ZaltaNia.Tests.Harness.FreePort()}/");
+            Press(box, "Check for updates");
+            Thread.Sleep(500);
+            Assert.True(Shows(box, "Checking for updates…"));
+            Assert.True(WaitFor(tree, box, "Could not reach the update server: "));
+            Assert.False(All<Button>(box).Single(b => b.Text == "Check for updates").Disabled);
         }
         finally
         {
