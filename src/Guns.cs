@@ -1711,7 +1711,7 @@ public static class Guns
         var eye = p.GlobalPosition + Vector3.Up * 1.62f;
         var look = _targets[1].Centre;
         if (view == "table") look = _tablePos + Vector3.Up * 0.9f;
-        else if (view.StartsWith("bot") && _bots.Count > 0) look = _bots[0].Pos + Vector3.Up * (view == "bot" ? 1.64f : 1.1f);
+        else if (view.StartsWith("bot") && _bots.Count > 0) look = _bots[0].Pos + Vector3.Up * (view == "bot" ? 1.1f : 1.64f);
         else if (view == "pvp")
         {
             _testFire = false;

@@ -37,10 +37,11 @@ public partial class Hud : CanvasLayer
     private ProgressBar _dragonBar;
     /// <summary>
     /// Both cached values start at -1, so the first frame always writes the bar text; after that
-    /// the text is rebuilt only when the whole number changes.
+    /// the text is rebuilt only when the whole number changes, or for the mount bar the mount.
     /// </summary>
     private int _shownHp = -1;
     private int _shownDragonHp = -1;
+    private Mounts.Dragon _shownMount;
     private Compass.View _compass;
     private MapUi.View _map;
     private bool _mapOpen;
@@ -741,7 +742,7 @@ public partial class Hud : CanvasLayer
             // The percentage rounds up too: health 432.5 shows 433 and 44 percent, since 432.5 /
             // 1000 × 100 = 43.25.
             _dragonBar.Value = mount.Health;
-            if (dhp != _shownDragonHp) { _shownDragonHp = dhp; _dragonText.Text = $"{(mount.IsPig ? "Pig" : "Dragon")}  {dhp} / {1000f:0}  ·  {Mathf.CeilToInt(mount.Health / 1000f * 100f)}%"; }
+            if (dhp != _shownDragonHp || mount != _shownMount) { _shownDragonHp = dhp; _shownMount = mount; _dragonText.Text = $"{(mount.IsPig ? "Pig" : "Dragon")}  {dhp} / {1000f:0}  ·  {Mathf.CeilToInt(mount.Health / 1000f * 100f)}%"; }
         }
         _stamina.Value = P.State.Stamina;
 

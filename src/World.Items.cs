@@ -143,7 +143,7 @@ public partial class World
                 CloseChestOf(peer);
                 break;
             case 9:
-                if (!Towns.Doors.TryGetValue((int)id, out var td) || at.DistanceTo(td.Pos) > Reach) break;
+                if (!Towns.Doors.TryGetValue((int)id, out var td)) break;
                 Towns.SetDoor((int)id, !td.Open);
                 Broadcast(Op.TownDoor, w => { w.I32((int)id); w.Bool(td.Open); });
                 break;

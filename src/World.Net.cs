@@ -112,7 +112,7 @@ public partial class World
         Broadcast(Op.SkyNow, WriteSky);
     }
 
-    void WriteSky(NetWriter w) { w.F(Sky.TimeOfDay); w.B((byte)Sky.Weather); w.Bool(WeatherFrozen); }
+    void WriteSky(NetWriter w) { w.F(Sky.TimeOfDay); w.B((byte)Sky.Weather); w.Bool(WeatherFrozen); w.F(Game.ServerCfg.DayLengthMinutes); }
 
     void OnPacket(long from, byte[] data)
     {
@@ -242,6 +242,7 @@ public partial class World
         Sky.TimeOfDay = r.F();
         Sky.Weather = (Weather)r.B();
         WeatherFrozen = r.Bool();
+        Game.ServerCfg.DayLengthMinutes = r.F();
     }
 
     /// <summary>Everything a joining client must see: pieces, dropped items, used-up nodes, open doors.</summary>

@@ -78,6 +78,17 @@ public static class Harness
         public void Dispose() => Console.SetOut(_was);
     }
 
+    /// <summary>The folder holding project.godot.</summary>
+    public static string Repo
+    {
+        get
+        {
+            var repo = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(repo.FullName, "project.godot"))) repo = repo.Parent;
+            return repo.FullName;
+        }
+    }
+
     public static int FreePort()
     {
         using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -98,12 +109,10 @@ public static class Harness
 
         public HostRun(string user, bool headless, string[] args, params (string, string)[] env)
         {
-            var repo = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(repo.FullName, "project.godot"))) repo = repo.Parent;
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
             if (headless) psi.ArgumentList.Add("--headless");
-            foreach (var a in new[] { "--path", repo.FullName, "--" }.Concat(args)) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { "--path", Repo, "--" }.Concat(args)) psi.ArgumentList.Add(a);
             psi.Environment["XDG_DATA_HOME"] = user ?? Directory.CreateTempSubdirectory("zaltania-user").FullName;
             foreach (var (name, value) in env) psi.Environment[name] = value;
             _p = Process.Start(psi);

@@ -1,8 +1,9 @@
 /*
  * The environment-driven test hooks, each run as the program starts it: KEYTEST and the sky-noise
  * dump from Boot, the leaf-spray dump where the spray is built, the bot variants in a host world;
- * the bear, snake and bow tests, and the voice, looks and gun tests on clients of a dedicated
- * server, through the host program (their switches are read once per process).
+ * the bear, snake and bow tests, the gun test's bot views, and the voice, looks and gun tests on
+ * clients of a dedicated server, through the host program (their switches are read once per
+ * process); and the project setting that lets voice capture the microphone.
  */
 using System;
 using System.Collections.Generic;
@@ -95,19 +96,20 @@ public class HookTests
     }
 
     [Fact]
-    public void RoamingBotWalksOnAndTogglesTheTownDoorBesideIt()
+    public void RoamingBotWalksOnAndTogglesATownDoorFromAfarEveryFourSeconds()
     {
         var (w, frames) = BotWorld(17600, "BOT_ROAM", "DOOR_TEST");
         try
         {
             var door = Towns.Doors.Values.First();
             bool was = door.Open;
-            w.Local.Teleport(door.Pos);
             using var log = new Harness.Log();
             frames(60 * 6);
             Assert.Contains("BOT: phase -> Walk", log.ToString());
             Assert.DoesNotContain("phase -> FindTree", log.ToString());
             Assert.NotEqual(was, door.Open);
+            frames(60 * 4);
+            Assert.Equal(was, door.Open);
         }
         finally { Env("BOT_ROAM", null); Env("DOOR_TEST", null); }
     }
@@ -187,5 +189,22 @@ public class HookTests
         Assert.True(b.Shows(40, "GUNTEST shot Wren kind", "PVP my hit landed", "VM aim", "LOOKS got"), b.Out + b.Err);
         Assert.True(a.Shows(10, "VOICE sent 50 packets", "LOOKS got", "VOICE heard"), a.Out + a.Err);
         Assert.True(server.Shows(5, "VOICE server relayed 50 packets"), server.Out + server.Err);
+    }
+
+    [Fact]
+    public void TheProjectEnablesTheMicrophoneForVoice()
+    {
+        var project = new ConfigFile();
+        Assert.Equal(Error.Ok, project.Load(Path.Combine(Harness.Repo, "project.godot")));
+        Assert.True((bool)project.GetValue("audio", "driver/enable_input", false));
+    }
+
+    [Fact]
+    public void GunTestAimsBotAtTheBodyAndBotheadAtTheHead()
+    {
+        var runs = new[] { ("bot", "body"), ("bothead", "head") }.Select(v => (v.Item2, new Harness.HostRun(UserWithSmallWorld(), false,
+            ["--singleplayer", "hooks", "--run-seconds", "40"], ("ZALTANIA_GUN_TEST", "0,1,0," + v.Item1)))).ToList();
+        foreach (var (part, run) in runs)
+            using (run) Assert.True(run.Shows(40, "GUNTEST bot 0 hit " + part), run.Out + run.Err);
     }
 }

@@ -189,6 +189,7 @@ public class PlayTests : Play, IClassFixture<PlayWorld>
         Key(Godot.Key.Shift, false);
         Assert.True(start.Z - P.State.Pos.Z > walked * 1.2f, $"sprinted {start.Z - P.State.Pos.Z} walked {walked}");
 
+        Assert.True(Harness.Until(() => P.State.Has(MoveFlags.OnFloor), 5, Tree));
         float y = P.State.Pos.Y;
         Tap(Godot.Key.Space, 2);
         Frames(8);
@@ -339,17 +340,21 @@ public class PlayTests : Play, IClassFixture<PlayWorld>
     }
 
     [Fact]
-    public void ENearAFreeDragonMountsItAndHoldingEGetsOff()
+    public void ENearAFreeDragonOrPigMountsItTheBarNamesItAndHoldingEGetsOff()
     {
-        var d = Mounts.All.Where(b => !b.IsPig && b.Rider == 0).OrderBy(b => b.Pos.DistanceTo(P.State.Pos)).First();
-        StandBy(d.Pos, 1.5f);
-        Assert.StartsWith("[E]  Ride the", Mounts.Prompt);
-        Tap(Godot.Key.E);
-        Assert.True(Harness.Until(() => P.Mounted && !P.MountAnimating, 10, Tree));
-        Key(Godot.Key.E, true);
-        Assert.True(Harness.Until(() => !P.Mounted, 10, Tree));
-        Key(Godot.Key.E, false);
-        Frames(1);
+        foreach (var (pig, name) in new[] { (false, "Dragon  "), (true, "Pig  ") })
+        {
+            var d = Mounts.All.Where(b => b.IsPig == pig && b.Rider == 0).OrderBy(b => b.Pos.DistanceTo(P.State.Pos)).First();
+            StandBy(d.Pos, 1.5f);
+            Assert.StartsWith("[E]  Ride the", Mounts.Prompt);
+            Tap(Godot.Key.E);
+            Assert.True(Harness.Until(() => P.Mounted && !P.MountAnimating, 10, Tree));
+            See(W.Hud, name);
+            Key(Godot.Key.E, true);
+            Assert.True(Harness.Until(() => !P.Mounted, 10, Tree));
+            Key(Godot.Key.E, false);
+            Frames(1);
+        }
     }
 
     [Fact]

@@ -16,7 +16,7 @@ namespace ZaltaNia.Tests;
 
 public class WorldTests
 {
-    const byte Magic = 0xAC, Hello = 1, Welcome = 2, Refuse = 3, Input = 6, State = 7;
+    const byte Magic = 0xAC, Hello = 1, Welcome = 2, Refuse = 3, Input = 6, State = 7, TownDoor = 21, ReqInteract = 26;
 
     static WorldTests() => Godot.Bridge.ScriptManagerBridge.LookupScriptsInAssembly(typeof(World).Assembly);
 
@@ -85,10 +85,10 @@ public class WorldTests
     /// <summary>Steps the trees at most 1000 frames a second, so the game's own timeouts leave the network time.</summary>
     static bool Wait(Func<bool> done, params SceneTree[] trees) => Harness.Until(() => { Thread.Sleep(1); return done(); }, 5, trees);
 
-    static string ServerCfg(int port, string dir)
+    static string ServerCfg(int port, string dir, int mapSize = 1024)
     {
         string cfg = Path.Combine(dir, "server.cfg");
-        File.WriteAllText(cfg, $"[server]\nname=\"T\"\nport={port}\nseed=7\nmap_size=1024\nsave_interval=0.5\n");
+        File.WriteAllText(cfg, $"[server]\nname=\"T\"\nport={port}\nseed=7\nmap_size={mapSize}\nsave_interval=0.5\n");
         return cfg;
     }
 
@@ -154,11 +154,15 @@ public class WorldTests
         var hello = server.Last(Hello);
         Assert.Equal((Game.ProtocolVersion, "C"), (hello.I32(), hello.Str()));
         var at = new Vector3(10, 20, 10);
-        server.Send(peer, Welcome, b => { b.I64(7); b.I32(1024); b.Str("Raw"); b.V3(at); b.F(12); b.B(0); b.Bool(false); });
+        server.Send(peer, Welcome, b => { b.I64(7); b.I32(1024); b.Str("Raw"); b.V3(at); b.F(12); b.B(0); b.Bool(false); b.F(6); });
         Assert.True(Wait(() => World.I is { Ready: true } w && w.GetTree() == tree, tree, server.Tree));
         var w = World.I;
         Assert.Same(w.Local, w.Players[Net.I.LocalId]);
         Assert.Equal(1024, w.MapSize);
+        // The server's 6-minute day: a second is four minutes of it.
+        float t0 = w.Sky.TimeOfDay;
+        Harness.Frames(tree, 60);
+        Assert.InRange(w.Sky.TimeOfDay - t0, 0.066f, 0.067f);
 
         // The client walks and sends its inputs; the server's state puts it somewhere else.
         w.Local.BotInput = (ref MoveInput i) => i.MoveY = 1;
@@ -333,18 +337,20 @@ public class WorldTests
     }
 
     [Fact]
-    public void TownDoorsToggleWithinReach()
+    public void AClientTogglesATownDoorFromAfarAndTheClientsSeeIt()
     {
-        var tree = Harness.Tree();
-        var w = Harness.World(tree, SessionMode.Host, 7, 8192);
+        int port = Harness.FreePort();
+        var a = new Raw(port, false);
+        var tree = Boot("--server", "--port", port.ToString(), "--config", ServerCfg(port, Directory.CreateTempSubdirectory().FullName, 8192));
+        a.Hello(tree, Game.ProtocolVersion, "A");
+        Assert.True(Wait(() => World.I.Players.Count == 1, tree, a.Tree));
         var (id, door) = Towns.Doors.First();
-        w.RequestInteract(9, id);
-        Assert.False(door.Open); // far away
-        w.Local.Teleport(door.Pos);
-        w.RequestInteract(9, id);
-        Assert.True(door.Open);
-        w.RequestInteract(9, id);
-        Assert.False(door.Open);
+        bool was = door.Open;
+        Assert.True(World.I.Players.Values.Single().State.Pos.DistanceTo(door.Pos) > 6f);
+        a.Send(1, ReqInteract, b => { b.B(9); b.I64(id); });
+        Assert.True(Wait(() => a.Last(TownDoor) is { } r && r.I32() == id && r.Bool() != was, tree, a.Tree));
+        Assert.NotEqual(was, door.Open);
+        tree._Finalize(); // stops its console
     }
 
     [Fact]
