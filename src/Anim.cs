@@ -279,7 +279,8 @@ public static class AnimClips
     /// </summary>
     public static void Write(string path, float hipHeight, List<AnimClip> clips)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        string dir = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         using var w = new BinaryWriter(File.Create(path));
         w.Write(Magic);
         w.Write(BoneCount);
