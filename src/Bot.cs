@@ -32,6 +32,7 @@ public partial class Bot : Node
     /// </summary>
     float _t, _phaseT, _logT, _hitT;
     NodeKey _targetKey;
+    readonly HashSet<NodeKey> _unreachable = new();
     PropInstance _target;
     bool _targetIsTree = true;
     int _buildStep = 0;
@@ -171,7 +172,7 @@ public partial class Bot : Node
                         if (hv.Length() < 0.3f && _phaseT % 1.5f < dt)
                             _jumpQueued = true;
                     }
-                    if (_phaseT > 25f) { Log("FAIL could not reach node, picking another"); Next(_targetIsTree ? Phase.FindTree : Phase.FindRock); }
+                    if (_phaseT > 25f) { Log("FAIL could not reach node, picking another"); _unreachable.Add(_targetKey); Next(_targetIsTree ? Phase.FindTree : Phase.FindRock); }
                 }
                 else
                 {
@@ -289,7 +290,7 @@ public partial class Bot : Node
             {
                 if (props[i].Kind != kind) continue;
                 var key = new NodeKey(cx + dx, cz + dz, i);
-                if (W.Terrain.IsDepleted(key)) continue;
+                if (W.Terrain.IsDepleted(key) || _unreachable.Contains(key)) continue;
                 float d = props[i].Pos.DistanceSquaredTo(me);
                 if (d < bestD)
                 {
