@@ -198,10 +198,12 @@ public static class Bows {
                 // The byte maps to 0–1; for example 204 gives 0.8.
                 float power = pw / 255f;
                 double now = w.Now;
-                // Refuses a dead or rolling sender, a bow other than the held one, and a direction
-                // shorter than 0.5 (its square under 0.25).
+                // Refuses a dead or rolling sender, a bow other than the held one, a direction
+                // shorter than 0.5 (its square under 0.25), and an origin or direction that is not
+                // finite.
                 if (d == null || sender.State.Health <= 0 || w.HeldItem(from) != d.Id
-                 || MoveSim.Rolling(sender.State) || dir.LengthSquared() < 0.25f)
+                 || MoveSim.Rolling(sender.State) || dir.LengthSquared() < 0.25f
+                 || !o.IsFinite() || !dir.IsFinite())
                     return;
                 // The claimed origin must lie within 6 m of a point 1.5 m above the sender's
                 // position.
@@ -247,7 +249,7 @@ public static class Bows {
                 // Where it can have been: the fastest this draw could send it for that long,
                 // plus what gravity adds, padded for what the client drew over.
                 float flew2 = a.Def.Speed(a.Power) * flew * 1.25f + 0.5f * a.Def.Gravity * flew * flew + 6f;
-                if (flew > a.Def.MaxFlight + 2f || a.Origin.DistanceTo(end) > flew2) return;
+                if (!end.IsFinite() || flew > a.Def.MaxFlight + 2f || a.Origin.DistanceTo(end) > flew2) return;
                 var gd = a.Def.AsGun(a.Power);
                 // A negative id is an animal: -1 becomes 0 and -5 becomes 4. Hits on oneself or on
                 // an unknown player are dropped.

@@ -23,6 +23,7 @@ public partial struct Vector3 : IEquatable<Vector3>
         new(Y * with.Z - Z * with.Y, Z * with.X - X * with.Z, X * with.Y - Y * with.X);
     public readonly float LengthSquared() => Dot(this);
     public readonly float Length() => MathF.Sqrt(Dot(this));
+    public readonly bool IsFinite() => float.IsFinite(X) && float.IsFinite(Y) && float.IsFinite(Z);
     public readonly float DistanceTo(Vector3 to) => (to - this).Length();
     public readonly float DistanceSquaredTo(Vector3 to) => (to - this).LengthSquared();
     public readonly float AngleTo(Vector3 to) => MathF.Atan2(Cross(to).Length(), Dot(to));
