@@ -106,6 +106,10 @@ public partial class BuildPieceNode : StaticBody3D
 				AddChild(c);
 				// The slope is about 3.35 long, so a depth of 3.36 just covers it.
 				AddBox(c, new Vector3(3f, 0.2f, 3f + overhang), Vector3.Zero, WoodDark);
+				// A shape collides only as the body's direct child, so the slab's moves there, tilted
+				// as the pivot tilts it.
+				var roof = c.GetChild<CollisionShape3D>(1);
+				c.RemoveChild(roof); roof.Transform = c.Transform * roof.Transform; AddChild(roof);
 				break;
 			}
 			case PieceType.Chest:

@@ -328,6 +328,12 @@ public class WorldTests
         var door = w.Pieces.ById.Values.Single(p => p.Type == PieceType.Door);
         w.RequestInteract(0, door.Id);
         Assert.Equal(1, door.State);
+        // The roof's tilted slab is a shape of its body, so a ray from above stops on it.
+        w.RequestPlace(PieceType.Roof, f.Pos + Vector3.Up * 3f, true, 0);
+        var roof = w.Pieces.ById.Values.Single(p => p.Type == PieceType.Roof);
+        var down = PhysicsRayQueryParameters3D.Create(roof.Pos + Vector3.Up * 5f, roof.Pos + Vector3.Up * 0.2f, 1u << 3);
+        var hit = w.GetWorld3D().DirectSpaceState.IntersectRay(down);
+        Assert.InRange(((Vector3)hit["position"]).Y - roof.Pos.Y, 0.6f, 1f);
 
         door.OwnerKey++;
         w.RequestDemolish(door.Id);
