@@ -30,6 +30,7 @@ public static class FpArms
     private static Node3D _portRoot;
     private static DirectionalLight3D _portSun;
     private static Godot.Environment _portEnv;
+    private static CanvasLayer _portLayer;
     /// <summary>
     /// MaxValue marks "not yet synced". Resetting it when the viewport is rebuilt forces the size
     /// and lighting sync within the same call.
@@ -69,6 +70,8 @@ public static class FpArms
         if (_portRoot == null || !GodotObject.IsInstanceValid(_portRoot)
             || _port == null || !GodotObject.IsInstanceValid(_port) || _port.GetParent() != cam)
         {
+            if (_port != null && GodotObject.IsInstanceValid(_port)) _port.QueueFree();
+            if (_portLayer != null && GodotObject.IsInstanceValid(_portLayer)) _portLayer.QueueFree();
             // OwnWorld3D keeps the arms out of the game world, so terrain cannot hide them.
             // TransparentBg lets the game view show through around them.
             _port = new SubViewport { Name = "HeldView", OwnWorld3D = true,
@@ -93,6 +96,7 @@ public static class FpArms
             // premultiplied alpha.
             var layer = new CanvasLayer { Name = "HeldLayer", Layer = -10 };
             cam.AddChild(layer);
+            _portLayer = layer;
             var rect = new TextureRect { Texture = _port.GetTexture(), MouseFilter = Control.MouseFilterEnum.Ignore,
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.Scale,
