@@ -338,9 +338,9 @@ public static class GoblinStudio {
       if(!GodotObject.IsInstanceValid(scene)||!scene.IsInsideTree())return;
       float dt=(float)scene.GetProcessDeltaTime();
       float t=(float)(Time.GetTicksMsec()/1000.0-t0);
-      // the step is never below .05, so each frame advances the snakes by at least a twentieth of
+      // the step is never above .05, so each frame advances the snakes by at most a twentieth of
       // a second.
-      dt=Mathf.Max(dt,.05f);
+      dt=Mathf.Min(dt,.05f);
       m[0].Update(dt,Snakes.Mood.Coil,SandAt(0,0,0),0,Sand);
       m[1].Update(dt,Snakes.Mood.Rattle,SandAt(4,0,0),0,Sand);
       // rattles for the first .6 seconds, then strikes from then on.
