@@ -107,6 +107,10 @@ public static class InputSetup
             swapped = other;
         }
         Set(action, key);
+        // A control moved onto the old key must not end up sharing it with the other of reload and
+        // rotate, so that one follows this action to the new key.
+        string partner = action == "reload" ? Rotate : action == Rotate ? "reload" : null;
+        if (swapped != null && partner != null && KeyOf(partner) == old) Set(partner, key);
         ClientSettings.Save();
         return swapped;
     }

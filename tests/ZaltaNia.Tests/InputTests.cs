@@ -1,7 +1,7 @@
 /*
  * Input reaching the game (job C7): after InputSetup.Ensure a key event parsed by the engine presses
  * the action bound to that key, and after InputSetup.Rebind the new key presses it and the old one
- * no longer does.
+ * no longer does; reload and rotate move together when a clash would leave one sharing a key.
  */
 using System.IO;
 using Godot;
@@ -46,6 +46,13 @@ public class InputTests
         {
             Assert.True(Press(Key.K, "map"));
             Assert.False(Press(old, "map"));
+            // Reload moved onto interact's key takes rotate, its partner on R, along, so interact
+            // has R alone.
+            Key e = InputSetup.KeyOf(InputSetup.Interact), r = InputSetup.KeyOf("reload");
+            InputSetup.Rebind("reload", e);
+            Assert.Equal((e, r), (InputSetup.KeyOf(InputSetup.Rotate), InputSetup.KeyOf(InputSetup.Interact)));
+            InputSetup.Rebind("reload", r);
+            Assert.Equal((r, e), (InputSetup.KeyOf(InputSetup.Rotate), InputSetup.KeyOf(InputSetup.Interact)));
         }
         finally
         {
