@@ -226,7 +226,7 @@ public sealed class PigModel
     /// <summary>World position of the bridle bit.</summary>
     public Vector3 BitWorld(float sx) => _head.GlobalTransform * new Vector3(0.2f * sx, -0.10f, -0.3f);
     /// <summary>World position of the horn tip.</summary>
-    public Vector3 HornWorld(float sx) => Root.GlobalTransform * new Vector3(0.04f * sx, 1.12f, -0.19f);
+    public Vector3 HornWorld(float sx) => _body.GlobalTransform * new Vector3(0.04f * sx, 1.12f, -0.19f);
 
     /// <summary>Static collision boxes (world-local) — body and head, matching the mesh.</summary>
     public static void Solids(System.Collections.Generic.List<(Transform3D xf, Vector3 size)> boxes)
