@@ -20,7 +20,7 @@ namespace ZaltaNia
         /// like host and singleplayer. Empty: set one in the server panel before sharing.</summary>
         public string OperatorCode = "";
         /// <summary>Whoever connects is an operator without the code — closed games.</summary>
-        public bool EveryoneOperator = true;
+        public bool EveryoneOperator = false;
 
         /// <summary>The folder server.cfg lives in: next to source when run from the editor,
         /// next to the executable in deployment.</summary>
@@ -69,6 +69,7 @@ namespace ZaltaNia
             f.SetValue("server", "save_interval", SaveInterval);
             f.SetValue("server", "day_length_minutes", DayLengthMinutes);
             f.SetValue("server", "unlimited_ammo", UnlimitedAmmo);
+            f.SetValue("server", "operator_code", OperatorCode);
             f.SetValue("server", "everyone_operator", EveryoneOperator);
             Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
             f.Save(path);

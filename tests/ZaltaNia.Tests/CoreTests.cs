@@ -34,6 +34,9 @@ public class CoreTests
         var c = ServerConfig.Load(path);
         Assert.True(File.Exists(path));
         Assert.Equal(Path.Combine(dir, "cfg", "saves"), c.SaveDir);
+        // A fresh server makes nobody an operator without the code, and its file has the code's key.
+        Assert.False(c.EveryoneOperator);
+        Assert.Contains("operator_code=\"\"", File.ReadAllText(path));
 
         File.WriteAllText(path, File.ReadAllText(path).Replace("map_size=17600", "map_size=1000").Replace("port=7777", "port=7000"));
         c = ServerConfig.Load(path);
