@@ -457,7 +457,7 @@ namespace ZaltaNia
                      xf.ScaledLocal(turned ? new Vector3(d, rise, w) : new Vector3(w, rise, d)), color, false);
                 // And its collider: a ridge to walk. The box is 70% of the
                 // width; body centre stays at eaves + rise*0.27.
-                Shapes.Add((new BoxShape3D { Size = new Vector3(w * 0.7f, rise * 0.55f, d) },
+                Shapes.Add((new BoxShape3D { Size = turned ? new Vector3(w, rise * 0.55f, d * 0.7f) : new Vector3(w * 0.7f, rise * 0.55f, d) },
                     Frame * new Transform3D(Basis.Identity, (offset ?? Vector3.Zero) + new Vector3(0, baseY + rise * 0.27f, 0))));
             }
 
