@@ -273,10 +273,10 @@ public static partial class Towns
         // hBack + 0.12 and its front at hFront + 0.12.
         k.As(roofMat, () => k.Slab(new Vector3(-w * .5f - .3f, hBack + .12f, d * .5f + .3f), new Vector3(w * .5f + .3f, hBack + .12f, d * .5f + .3f),
             new Vector3(w * .5f + .3f, hFront + .12f, -d * .5f - .6f), new Vector3(-w * .5f - .3f, hFront + .12f, -d * .5f - .6f), .12f, roof));
-        // The collider is tilted about x by atan2(rise, run) and centred at z = -0.15, midway
-        // between the slab's edges. With hf = 2.9, hb = 3.7 and d = 5, the angle is atan2(0.8,
-        // 5.9) ≈ 0.134.
-        k.Shapes.Add((new BoxShape3D { Size = new Vector3(w + .6f, .2f, d + .9f) }, k.Frame * new Transform3D(new Basis(Vector3.Right, Mathf.Atan2(hBack - hFront, d + .9f)), new Vector3(0, (hFront + hBack) * .5f, -.15f))));
+        // The collider is tilted about x by -atan2(rise, run) and centred at z = -0.15, midway
+        // between the slab's edges. With hf = 2.9, hb = 3.7 and d = 5, the angle is -atan2(0.8,
+        // 5.9) ≈ -0.134.
+        k.Shapes.Add((new BoxShape3D { Size = new Vector3(w + .6f, .2f, d + .9f) }, k.Frame * new Transform3D(new Basis(Vector3.Right, -Mathf.Atan2(hBack - hFront, d + .9f)), new Vector3(0, (hFront + hBack) * .5f, -.15f))));
     }
 
     // Blacksmith: a timber-framed shed with a forge out the back, anvil and tools at the door.
