@@ -102,13 +102,14 @@ public static class Voice
         var tree = w.GetTree();
         // Only clients capture and send, so only they tick; the server works purely from incoming
         // packets.
-        if (Game.Mode == SessionMode.Client) tree.ProcessFrame += Tick;
+        if (Game.Mode == SessionMode.Client) { tree.ProcessFrame -= Tick; tree.ProcessFrame += Tick; }
         // Leaving always means reconnecting, so there is no later arrangement to
         // preserve — always unwind. If the game has already moved on, _w no longer
         // points at this world and a late exit of it must not clear what came next.
         w.TreeExiting += () =>
         {
             mp.PeerPacket -= OnPacket;
+            if (_w != w) return;
             if (Game.Mode == SessionMode.Client || _w == w) tree.ProcessFrame -= Tick;
             StopMic();
             _speakers.Clear(); _rate.Clear(); Heard.Clear();
