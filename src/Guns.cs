@@ -288,10 +288,11 @@ public static class Guns
             int kind = r.B(); long victim = r.I64();
 
             double now = w.Now;
-            // Refused: dead, not holding this gun, rolling, firing from somewhere else, or faster than the
-            // gun's rate of fire allows.
+            // Refused: dead, not holding this gun, rolling, firing from somewhere else, from or to a point
+            // that is not finite, or faster than the gun's rate of fire allows.
             if (g == null || shooter.State.Health <= 0 || w.HeldItem(from) != g.Id
                 || MoveSim.Rolling(shooter.State) || origin.DistanceTo(shooter.State.Pos + Vector3.Up * 1.5f) > 6
+                || !origin.IsFinite() || !end.IsFinite()
                 || _lastShot.TryGetValue(from, out double prev) && now - prev < 60.0 / g.Rpm * 0.55) return;
             _lastShot[from] = now;
             // A shot ends the shooter's own spawn protection.
