@@ -3,7 +3,7 @@
  * into geometry by its Look, with the Plain, Masonry, Drum and Shard helpers; GardenLooks,
  * MakeWolves and MakeWisps dress the garden and add the moving things. The cloth cell functions
  * shape the witch's hem, cloak, lap and hair for Clay.Sheet. Tick, Verify and SolidTrials are in
- * WitchCity.8.cs.
+ * WitchCity.Life.cs.
  */
 using System;
 using System.Collections.Generic;
