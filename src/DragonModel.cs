@@ -330,35 +330,35 @@ public sealed class DragonModel
         List<(Transform3D tr, Vector3 ext)> shut, List<(Transform3D tr, Vector3 ext)> open)
     {
         // Builds a transform from a position and an optional Euler rotation.
-        static Transform3D qu(Vector3 p, Vector3? euler = null)
+        static Transform3D At(Vector3 p, Vector3? euler = null)
             => new(euler is Vector3 e ? Basis.FromEuler(e) : Basis.Identity, p);
 
-        common.Add((qu(new Vector3(0, 0.56f, 0.15f)), new Vector3(0.96f, 0.84f, 2.2f)));
-        common.Add((qu(new Vector3(0, 1.04f, 0.14f)), new Vector3(0.50f, 0.26f, 0.90f)));
+        common.Add((At(new Vector3(0, 0.56f, 0.15f)), new Vector3(0.96f, 0.84f, 2.2f)));
+        common.Add((At(new Vector3(0, 1.04f, 0.14f)), new Vector3(0.50f, 0.26f, 0.90f)));
         // nk repeats the neck node's position and nt the head's offset from it, in the rest pose.
-        var nk = qu(new Vector3(0, 0.74f, -0.98f));
+        var nk = At(new Vector3(0, 0.74f, -0.98f));
         var nt = new Vector3(0f, 0.54f, -0.86f);
         // A box halfway along the neck, pitched by atan2(0.54, 0.86) ≈ 0.56 rad so its long Z axis
         // lines up with the neck.
-        common.Add((nk * qu(nt * 0.5f, new Vector3(Mathf.Atan2(nt.Y, -nt.Z), 0f, 0f)),
+        common.Add((nk * At(nt * 0.5f, new Vector3(Mathf.Atan2(nt.Y, -nt.Z), 0f, 0f)),
             new Vector3(0.52f, 0.56f, 1.12f)));
         // The head box starts at the head pivot (nk then nt) and extends forward over the skull.
-        common.Add((nk * qu(nt) * qu(new Vector3(0, 0.04f, -0.35f)), new Vector3(0.50f, 0.50f, 1.02f)));
+        common.Add((nk * At(nt) * At(new Vector3(0, 0.04f, -0.35f)), new Vector3(0.50f, 0.50f, 1.02f)));
         // Same radii as the mesh tail; the boxes ignore tail sway and use the rest pose.
         var wid = new[] { 0.30f, 0.24f, 0.18f, 0.13f, 0.09f };
         var bn = new Vector3(0, 0.56f, 1.12f);
         for (int k = 0; k < 5; k++)
         {
             // Centred at half of each 0.32 segment, sized to the segment's starting diameter.
-            common.Add((qu(bn + new Vector3(0, 0, 0.16f)), new Vector3(wid[k] * 2, wid[k] * 2, 0.36f)));
-            if (k == 4) common.Add((qu(bn + new Vector3(0, 0, 0.56f)), new Vector3(0.38f, 0.14f, 0.52f)));
+            common.Add((At(bn + new Vector3(0, 0, 0.16f)), new Vector3(wid[k] * 2, wid[k] * 2, 0.36f)));
+            if (k == 4) common.Add((At(bn + new Vector3(0, 0, 0.56f)), new Vector3(0.38f, 0.14f, 0.52f)));
             // Advances exactly as the tail nodes are offset, so each box follows its segment.
             bn += new Vector3(0, -0.01f, 0.32f);
         }
         foreach (float s in new[] { -1f, 1f })
         {
-            common.Add((qu(new Vector3(0.50f * s, 0.22f, -0.50f)), new Vector3(0.28f, 0.46f, 0.52f)));
-            common.Add((qu(new Vector3(0.50f * s, 0.20f, 0.85f)), new Vector3(0.28f, 0.42f, 0.44f)));
+            common.Add((At(new Vector3(0.50f * s, 0.22f, -0.50f)), new Vector3(0.28f, 0.46f, 0.52f)));
+            common.Add((At(new Vector3(0.50f * s, 0.20f, 0.85f)), new Vector3(0.28f, 0.42f, 0.44f)));
             // The furled values equal Animate's pose at full fold. The open values equal the
             // spread pose at _fast 0.5 with the beat at zero: W 0.28·0.5 = 0.14, fingertip sweep
             // 0.14·0.6 = 0.084, roll 0.10, fingertip roll -0.08.
@@ -370,13 +370,13 @@ public sealed class DragonModel
                 float hin = fold == 0 ? -0.95f : -0.08f;    // fingertip roll
                 // Matches the wing pivot, with the same sign mirroring Animate uses: (0, -W, roll)
                 // on the right and (0, W, -roll) on the left.
-                var w = qu(new Vector3(0.36f * s, 0.86f, -0.38f), new Vector3(0f, -cant * s, steep * s));
+                var w = At(new Vector3(0.36f * s, 0.86f, -0.38f), new Vector3(0f, -cant * s, steep * s));
                 // Chains the wrist node's pose onto the shoulder, so the second box follows the
                 // outer wing.
-                var t = w * qu(new Vector3(1.5f * s, 0.30f, -0.22f), new Vector3(0f, -sweep * s, hin * s));
+                var t = w * At(new Vector3(1.5f * s, 0.30f, -0.22f), new Vector3(0f, -sweep * s, hin * s));
                 var set = fold == 0 ? shut : open;
-                set.Add((w * qu(new Vector3(0.75f * s, 0.12f, 0.42f)), new Vector3(1.5f, 0.30f, 1.3f)));
-                set.Add((t * qu(new Vector3(0.44f * s, 0.0f, 0.39f)), new Vector3(0.9f, 0.22f, 1.24f)));
+                set.Add((w * At(new Vector3(0.75f * s, 0.12f, 0.42f)), new Vector3(1.5f, 0.30f, 1.3f)));
+                set.Add((t * At(new Vector3(0.44f * s, 0.0f, 0.39f)), new Vector3(0.9f, 0.22f, 1.24f)));
             }
         }
     }

@@ -237,7 +237,7 @@ public sealed class SnakeModel
     /// </summary>
     static float Hash(int x, int y) { int n = x * 374761393 + y * 668265263; n = (n ^ (n >>> 13)) * 1274126177; return ((uint)((n ^ (n >>> 16)) & 0xFFFF)) / 65535f; }
     // Signed power: like x^p but never returns NaN for negative x.
-    internal static float uz(float v, float e) => Mathf.Sign(v) * Mathf.Pow(Mathf.Abs(v), e);
+    internal static float SignedPow(float v, float e) => Mathf.Sign(v) * Mathf.Pow(Mathf.Abs(v), e);
 
     // ---- parts: head, jaw, fangs, tongue and rattle, built once and shared by every snake ----
     static ArrayMesh _headMesh, _jawMesh, _fangMesh, _tongueMesh, _rattleMesh;
@@ -272,7 +272,7 @@ public sealed class SnakeModel
                 float sd = sn >= 0 ? h : lift;            // a rectangular section, not an egg
                 // Raising cos to the 0.72 power pushes values toward ±1, squaring off the sides.
                 // The head lies along -Z, ending 0.118 in front of its origin.
-                Vector3 p = new(uz(cs, .72f) * w, uz(sn, sn >= 0 & hi ? Wave : .8f) * sd, -t * .118f);
+                Vector3 p = new(SignedPow(cs, .72f) * w, SignedPow(sn, sn >= 0 & hi ? Wave : .8f) * sd, -t * .118f);
                 // Normals come from the section shape, tipped forward toward the snout tip.
                 Vector3 nr = new Vector3(cs / w, sn / sd * .8f, 0).Normalized();
                 nr = (nr + new Vector3(0, 0, -Mathf.SmoothStep(.75f, 1f, t) * 1.4f)).Normalized();

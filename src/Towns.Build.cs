@@ -312,7 +312,7 @@ namespace ZaltaNia
             Droop(new Vector3(p.X, h, p.Z), new Vector3(q.X, h, q.Z), 0.03f * (q - p).Length(), t);
 
         // that rope as a line of points, about n segments
-        static Vector3[] sgEyes(Vector3 p, Vector3 q, float h, float n)
+        static Vector3[] RopePoints(Vector3 p, Vector3 q, float h, float n)
         {
             int m = Mathf.Max(2, Mathf.CeilToInt(n));
             var pts = new Vector3[m + 1];
@@ -325,9 +325,9 @@ namespace ZaltaNia
         private static void LanternString(Kit k, Vector3 p, Vector3 q, Pcg rng)
         {
             float span = (q - p).Length();
-            // Two posts rise to 3.2. The rope is the point strip sgEyes gives for p, q, height 3.2
+            // Two posts rise to 3.2. The rope is the point strip RopePoints gives for p, q, height 3.2
             // and span / 2.4.
-            k.As("rope", () => { k.Beam(p, new Vector3(p.X, 3.2f, p.Z), 0.03f, 0.03f, Iron, false); k.Beam(q, new Vector3(q.X, 3.2f, q.Z), 0.03f, 0.03f, Iron, false); k.PolyStrip(sgEyes(p, q, 3.2f, span / 2.4f), new Color(0.3f, 0.24f, 0.16f), 0.026f, 6); });
+            k.As("rope", () => { k.Beam(p, new Vector3(p.X, 3.2f, p.Z), 0.03f, 0.03f, Iron, false); k.Beam(q, new Vector3(q.X, 3.2f, q.Z), 0.03f, 0.03f, Iron, false); k.PolyStrip(RopePoints(p, q, 3.2f, span / 2.4f), new Color(0.3f, 0.24f, 0.16f), 0.026f, 6); });
             // At least three lanterns. A span of 11 gives round(5) = 5, placed at t = 0.1, 0.3,
             // 0.5, 0.7 and 0.9, so none sits on a post.
             int n = Mathf.Max(3, Mathf.RoundToInt(span / 2.2f));

@@ -1,6 +1,6 @@
 /*
  * Static data for WitchCity: shared tables and records for the city's statues, towers, wolves and
- * geometry parts, plus one small helper. The vv helper turns along/across offsets into world
+ * geometry parts, plus one small helper. The SitePoint helper turns along/across offsets into world
  * positions on the ground around a site centre, and the Round waypoint table scripts a walk built
  * from the Do actions. Colours are fixed static values, and the material cache is static, so every
  * WitchCity instance uses the same cache.
@@ -66,7 +66,7 @@ public sealed partial class WitchCity
     /// omitted it is null, so the ground height comes from city._h at the offset itself, not at the
     /// world position. Example: c=(10,5) and an offset of (2,3) give (12, _h(2,3), 8).
     /// </summary>
-    private static Vector3 vv(float along, float across, [Optional] float? y, ref Site a) { var p = a.city.L(along, across); return new Vector3(a.c.X + p.X, y ?? a.city._h(p.X, p.Y), a.c.Y + p.Y); }
+    private static Vector3 SitePoint(float along, float across, [Optional] float? y, ref Site site) { var p = site.city.L(along, across); return new Vector3(site.centre.X + p.X, y ?? site.city._h(p.X, p.Y), site.centre.Y + p.Y); }
 
     private enum Do { Pass, Watch, Cast, Sit }
 
@@ -126,7 +126,7 @@ public sealed partial class WitchCity
     private struct Site
     {
         public WitchCity city;
-        public Vector2 c;
+        public Vector2 centre;
     }
 
     /// <summary>

@@ -16,8 +16,8 @@ public sealed partial class WitchCity
     /// <summary>A world point along/across from site centre c, on the ground unless y is given.</summary>
     public Vector3 PathPoint(Vector2 c, float along, float across, float? y = null)
     {
-        var site = new Site { city = this, c = c };
-        return vv(along, across, y, ref site);
+        var site = new Site { city = this, centre = c };
+        return SitePoint(along, across, y, ref site);
     }
 
     /// <summary>Runs every queued piece of building work now.</summary>
