@@ -1,5 +1,5 @@
 /*
- * Input reaching the game (job C7): after InputSetup.Ensure a key event parsed by the engine presses
+ * Input reaching the game: after InputSetup.Ensure a key event parsed by the engine presses
  * the action bound to that key, and after InputSetup.Rebind the new key presses it and the old one
  * no longer does; reload and rotate move together when a clash would leave one sharing a key.
  */

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace ZaltaNia.Tests;
 
-public class HookTests2
+public class MoveHookTests
 {
     /// <summary>Sets variables for one test and puts back what was there before.</summary>
     sealed class Env : IDisposable
