@@ -45,7 +45,7 @@ public partial class BuildPieceNode : StaticBody3D
 		{
 			Piece = piece,
 			Name = $"Piece{piece.Id}",
-			CollisionLayer = 1u << 3,
+			CollisionLayer = Layers.Buildings,
 			CollisionMask = 0,
 			Transform = piece.Transform,
 		};

@@ -286,7 +286,7 @@ public partial class ChunkStreamer : Node3D
         {
             const int v = 33;
             var shape = new HeightMapShape3D { MapWidth = v, MapDepth = v, MapData = b.HeightMap };
-            var sb = new StaticBody3D { CollisionLayer = 1, CollisionMask = 0, Name = $"Col{b.Cx}_{b.Cz}" };
+            var sb = new StaticBody3D { CollisionLayer = Layers.Terrain, CollisionMask = 0, Name = $"Col{b.Cx}_{b.Cz}" };
             sb.AddChild(new CollisionShape3D { Shape = shape });
             // The heightmap shape is centered on its body, so the body sits at the chunk's middle.
             sb.Position = new Vector3(b.Cx * 32 + 16f, 0f, b.Cz * 32 + 16f);
@@ -363,7 +363,7 @@ public partial class ChunkStreamer : Node3D
             var (r, h) = PropMeshes.Collider(p.Kind);
             // Prop bodies use layer 2; SetDepleted restores exactly this value, so the two must
             // stay in step.
-            var sb = new StaticBody3D { CollisionLayer = 2, CollisionMask = 0 };
+            var sb = new StaticBody3D { CollisionLayer = Layers.Props, CollisionMask = 0 };
             sb.AddChild(new CollisionShape3D
             {
                 Shape = new CylinderShape3D { Radius = r * p.Scale, Height = h * p.Scale },
@@ -518,7 +518,7 @@ public partial class ChunkStreamer : Node3D
         if (key.Index < ch.PropBodies.Length && ch.PropBodies[key.Index] != null)
         {
             // The crown, when there is one, is the body's last child; both lose their layers while depleted.
-            ch.PropBodies[key.Index].CollisionLayer = depleted ? 0u : 2u;
+            ch.PropBodies[key.Index].CollisionLayer = depleted ? 0u : Layers.Props;
             int last = ch.PropBodies[key.Index].GetChildCount() - 1;
             if (last >= 0 && ch.PropBodies[key.Index].GetChild(last) is StaticBody3D crown)
                 crown.CollisionLayer = depleted ? 0u : 128u;

@@ -30,7 +30,7 @@ public partial class DroppedItemNode : StaticBody3D
         var color = def?.Color ?? Colors.White;
         // A collision mask of 0 means this body detects nothing itself; it only sits on layer 16
         // for other bodies to find.
-        var n = new DroppedItemNode { Item = item, Name = $"Item{item.Id}", CollisionLayer = 16, CollisionMask = 0, Position = item.Pos };
+        var n = new DroppedItemNode { Item = item, Name = $"Item{item.Id}", CollisionLayer = Layers.Items, CollisionMask = 0, Position = item.Pos };
         n._mesh = new MeshInstance3D { Mesh = PropMeshes.Box(new Vector3(0.35f, 0.35f, 0.35f), color), Position = new Vector3(0f, 0.25f, 0f) };
         n.AddChild(n._mesh);
         n.AddChild(new CollisionShape3D { Shape = new BoxShape3D { Size = new Vector3(0.6f, 0.6f, 0.6f) }, Position = new Vector3(0f, 0.3f, 0f) });

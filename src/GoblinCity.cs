@@ -281,7 +281,7 @@ public sealed partial class GoblinCity
 	{
 		// With layer 2 and mask 0, other bodies can detect this body, but it detects nothing
 		// itself.
-		var body = new StaticBody3D { Name = "GoblinSolids", CollisionLayer = 2, CollisionMask = 0 };
+		var body = new StaticBody3D { Name = "GoblinSolids", CollisionLayer = Layers.Props, CollisionMask = 0 };
 		root.AddChild(body);
 		foreach (var (P, R, H) in Solids())
 		{

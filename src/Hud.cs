@@ -918,7 +918,7 @@ public partial class Hud : CanvasLayer
         HideGhost();
         _buildHint.Text = "";
 		// The short interaction ray decides which prompt shows and what E or a click acts on.
-		var hit = P.Raycast(InteractRange, 26u);
+		var hit = P.Raycast(InteractRange, Layers.Interact);
         string promptText = "";
 		var collider = hit.Count > 0 ? hit["collider"].AsGodotObject() : null;
         if (collider != null)
@@ -1046,7 +1046,7 @@ public partial class Hud : CanvasLayer
         {
             // Demolish uses its own 7-unit ray and sends a request for whatever build piece it
             // hits.
-            var h2 = P.Raycast(7f, 8u);
+            var h2 = P.Raycast(7f, Layers.Buildings);
 			if (h2.Count > 0)
             {
                 if (h2["collider"].AsGodotObject() is BuildPieceNode b)

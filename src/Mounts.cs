@@ -726,7 +726,7 @@ public static class Mounts
 		// A descending dragon collides with nothing.
 		bool descending = Descending(w, d);
 		// While descending the body sits on no collision layer.
-		d.Body.CollisionLayer = descending ? 0u : 2u;
+		d.Body.CollisionLayer = descending ? 0u : Layers.Props;
 		// Ridden, pending and descending beasts enable the span boxes and disable the wing boxes;
 		// a resting beast uses the reverse.
 		bool stow = d.Rider != 0 || d.Id == _pending || descending;
@@ -1148,7 +1148,7 @@ public static class Mounts
 	{
 		// Looks 3.6 m ahead. Dropped items, doors, chests and nodes tagged gun_pickup or town_door
 		// take the E key instead of mounting.
-		var hit = p.Raycast(3.6f, 26u);
+		var hit = p.Raycast(3.6f, Layers.Interact);
 		if (hit.Count == 0) return false;
 		var col = hit["collider"].AsGodotObject();
 		if (col is DroppedItemNode or BuildPieceNode { Piece.Type: PieceType.Door or PieceType.Chest })
@@ -1515,7 +1515,7 @@ public static class Mounts
 			var qs = new PhysicsShapeQueryParameters3D
 			{
 				Shape = new SphereShape3D { Radius = 0.25f },
-				CollisionMask = 2,
+				CollisionMask = Layers.Props,
 			};
 			string wings = "";
 			foreach (var (tag, off) in new (string, Vector3)[]

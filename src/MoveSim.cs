@@ -970,7 +970,7 @@ public static class MoveSim
                 floor = height;
             // The ray runs from 0.7 m above the mount to 0.3 m below the lower of the probe height
             // and the current height.
-            var ray = PhysicsRayQueryParameters3D.Create(new Vector3(probe.X, pos.Y + 0.7f, probe.Z), new Vector3(probe.X, Mathf.Min(height, pos.Y) - 0.3f, probe.Z), 2u);
+            var ray = PhysicsRayQueryParameters3D.Create(new Vector3(probe.X, pos.Y + 0.7f, probe.Z), new Vector3(probe.X, Mathf.Min(height, pos.Y) - 0.3f, probe.Z), Layers.Props);
             ray.Exclude = exclude;
             var hit = space.IntersectRay(ray);
             if (hit.Count > 0 && ((Vector3)hit["normal"]).Y > 0.6f)
@@ -1019,7 +1019,7 @@ public static class MoveSim
 
         // A chest ray 1 m up reaches 0.95 m forward. A hit with normal Y above 0.6 is a slope or
         // floor, not a wall.
-        var wallRay = PhysicsRayQueryParameters3D.Create(chest, chest + fwd * 0.95f, 11u);
+        var wallRay = PhysicsRayQueryParameters3D.Create(chest, chest + fwd * 0.95f, Layers.Solid);
         wallRay.Exclude = new Godot.Collections.Array<Rid> { body.GetRid() };
         var wallHit = space.IntersectRay(wallRay);
         if (wallHit.Count == 0)
@@ -1034,7 +1034,7 @@ public static class MoveSim
         // its span.
         Vector3 inward = -new Vector3(wallNormal.X, 0f, wallNormal.Z).Normalized() * 0.53f;
         Vector3 top = new Vector3(wallPoint.X, feet.Y + MantleMaxHeight + 0.4f, wallPoint.Z) + inward;
-        var topRay = PhysicsRayQueryParameters3D.Create(top, new Vector3(top.X, feet.Y + MantleMinHeight - 0.1f, top.Z), 11u);
+        var topRay = PhysicsRayQueryParameters3D.Create(top, new Vector3(top.X, feet.Y + MantleMinHeight - 0.1f, top.Z), Layers.Solid);
         topRay.Exclude = wallRay.Exclude;
         var topHit = space.IntersectRay(topRay);
         if (topHit.Count == 0)

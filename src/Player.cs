@@ -165,8 +165,8 @@ public partial class Player : CharacterBody3D
 		State = MoveState.Spawn(spawn);
 		_prevPos = _curPos = spawn;
 		Position = spawn;
-		CollisionLayer = 1u << 2;
-		CollisionMask = (1u << 0) | (1u << 1) | (1u << 3);
+		CollisionLayer = Layers.Players;
+		CollisionMask = Layers.Solid;
 		FloorMaxAngle = Mathf.DegToRad(48);
 		FloorSnapLength = 0.35f;
 		FloorStopOnSlope = true;
@@ -467,7 +467,7 @@ public partial class Player : CharacterBody3D
 		var anchor = _head.GlobalPosition + Vector3.Up * (Mounted ? 0.9f : 0.15f);
 		var basis = Basis.FromEuler(new Vector3(_freePitch, _freeYaw, 0), EulerOrder.Yxz);
 		var pos = anchor + basis.Z * (Mounted ? 8.5f : 3.3f);
-		var q = PhysicsRayQueryParameters3D.Create(anchor, pos, (1u << 0) | (1u << 1) | (1u << 3));
+		var q = PhysicsRayQueryParameters3D.Create(anchor, pos, Layers.Solid);
 		q.Exclude = RayExclude();
 		var hit = GetWorld3D().DirectSpaceState.IntersectRay(q);
 		// A hit pulls the camera 0.25 m back toward the anchor, and the ground check then keeps it
@@ -949,7 +949,7 @@ public partial class Player : CharacterBody3D
 			var spot = Mounted
 				? feet + Vector3.Up * (eyeH + 1.1f) + forward * 5.6f + MoveSim.Right(Yaw) * 3.4f
 				: feet + Vector3.Up * (eyeH + 0.35f) + forward * 2.6f;
-			var q = PhysicsRayQueryParameters3D.Create(feet + Vector3.Up * eyeH, spot, (1u << 0) | (1u << 1) | (1u << 3));
+			var q = PhysicsRayQueryParameters3D.Create(feet + Vector3.Up * eyeH, spot, Layers.Solid);
 			q.Exclude = RayExclude();
 			var hit = GetWorld3D().DirectSpaceState.IntersectRay(q);
 			if (hit.Count > 0) spot = (Vector3)hit["position"] - forward * 0.25f;

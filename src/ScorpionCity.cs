@@ -136,14 +136,14 @@ public sealed partial class ScorpionCity
     /// <summary>Colliders: every post of the plan as a cylinder, every closed shell cell as a thin plate.</summary>
     public void BuildBodies(Node3D root)
     {
-        var body = new StaticBody3D { Name = "ScorpionSolids", CollisionLayer = 2, CollisionMask = 0 };
+        var body = new StaticBody3D { Name = "ScorpionSolids", CollisionLayer = Layers.Props, CollisionMask = 0 };
         root.AddChild(body);
         int n = 0;
         void Put(CollisionShape3D s)
         {
             if (++n % 400 == 0)
             {
-                body = new StaticBody3D { Name = "ScorpionSolids" + n, CollisionLayer = 2, CollisionMask = 0 };
+                body = new StaticBody3D { Name = "ScorpionSolids" + n, CollisionLayer = Layers.Props, CollisionMask = 0 };
                 root.AddChild(body);
             }
             body.AddChild(s);

@@ -525,7 +525,7 @@ namespace ZaltaNia
                 {
                     var body = new StaticBody3D
                     {
-                        CollisionLayer = 8,   // LegionBody.EnvironmentLayer
+                        CollisionLayer = Layers.Buildings,
                         CollisionMask = 0     // structure doesn't scan for bodies
                     };
                     foreach (var (shape, t) in Shapes)

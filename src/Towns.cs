@@ -62,7 +62,7 @@ public static partial class Towns
         // Collider and leaf are both children of this node, so turning either about its own origin
         // swings it around the hinge.
         Node3D kit = new() { Name = "Door" + id, Transform = hinge };
-        StaticBody3D d = new() { CollisionLayer = 8, CollisionMask = 0 };
+        StaticBody3D d = new() { CollisionLayer = Layers.Buildings, CollisionMask = 0 };
         d.SetMeta("town_door", id);
         // The box is centred at half the width and height, so its edge lies on the hinge axis; a
         // 1.2 by 2.2 door is centred at (0.6, 1.1).

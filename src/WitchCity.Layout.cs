@@ -382,7 +382,7 @@ public sealed partial class WitchCity
     public void BuildBodies(Node3D root)
     {
         // Layer 2 with an empty mask: others can hit these bodies, but they scan for nothing.
-        var col = new StaticBody3D { Name = "WitchSolids", CollisionLayer = 2, CollisionMask = 0 };
+        var col = new StaticBody3D { Name = "WitchSolids", CollisionLayer = Layers.Props, CollisionMask = 0 };
         var at = col;
         root.AddChild(at);
         int n = 0;
@@ -393,7 +393,7 @@ public sealed partial class WitchCity
             // body, made just before parts 400, 800 and so on, holds 400.
             if (++n % 400 == 0)   // one body per shell keeps the broadphase grid sane at this part count
             {
-                at = new StaticBody3D { Name = "WitchSolids" + n, CollisionLayer = 2, CollisionMask = 0 };
+                at = new StaticBody3D { Name = "WitchSolids" + n, CollisionLayer = Layers.Props, CollisionMask = 0 };
                 root.AddChild(at);
             }
 
@@ -423,7 +423,7 @@ public sealed partial class WitchCity
                     break;
             }
         }
-        var stat = new StaticBody3D { Name = "WitchStatues", CollisionLayer = 2, CollisionMask = 0 };
+        var stat = new StaticBody3D { Name = "WitchStatues", CollisionLayer = Layers.Props, CollisionMask = 0 };
         at = stat;
         root.AddChild(at);
         foreach (var st in Statues)
