@@ -54,7 +54,7 @@ public struct MoveState
 	{
 		// Every other field stays zero, so a spawned player starts with no velocity, no timers and
 		// a yaw of 0.
-		return new MoveState { Pos = pos, Stamina = 100f, Health = 100f, Flags = MoveFlags.OnFloor };
+		return new MoveState { Pos = pos, Stamina = MoveSim.StaminaMax, Health = MoveSim.HealthMax, Flags = MoveFlags.OnFloor };
 	}
 
 	// Network serialisation
