@@ -110,11 +110,11 @@ public static class Voice
         {
             mp.PeerPacket -= OnPacket;
             if (_w != w) return;
-            if (Game.Mode == SessionMode.Client || _w == w) tree.ProcessFrame -= Tick;
+            tree.ProcessFrame -= Tick;
             StopMic();
             _speakers.Clear(); _rate.Clear(); Heard.Clear();
             Talking = false;
-            if (_w == w) { _w = null; _mp = null; }
+            _w = null; _mp = null;
         };
     }
 
