@@ -243,11 +243,9 @@ public static class ChunkMesher
             int q = vi;
             Put(i0); Put(i0); Put(i1);
             Put(i1); Put(i0); Put(i1);
-            // Only positions change; after the drop and the swap the six read top i0, bottom i0,
-            // top i1, then top i1, bottom i1, bottom i0.
+            // Only positions change; after the drop the six read top i0, bottom i0, top i1, then
+            // top i1, bottom i0, bottom i1, the flat bake's order.
             verts[q + 1] += drop; verts[q + 4] += drop; verts[q + 5] += drop;
-            ref var t4 = ref verts[q + 4]; ref var t5 = ref verts[q + 5];
-            (t4, t5) = (verts[q + 5], verts[q + 4]);   // = (Bot(i1), Bot(i0))
         }
 
         for (int z = 0; z < n; z++)
